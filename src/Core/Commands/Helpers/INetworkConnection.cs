@@ -1,0 +1,40 @@
+using System;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+
+namespace BelvoVik.Tac.ClientServices.Core.Commands.Helpers
+{
+    [ComImport]
+    [TypeLibType(TypeLibTypeFlags.FDual | TypeLibTypeFlags.FDispatchable)]
+    [Guid("DCB00005-570F-4A9B-8D69-199FDBA5723B")]
+    internal interface INetworkConnection
+    {
+        [MethodImpl(MethodImplOptions.InternalCall)]
+        [return: MarshalAs(UnmanagedType.Interface)]
+        INetwork GetNetwork();
+
+        bool IsConnectedToInternet
+        {
+            [MethodImpl(MethodImplOptions.InternalCall)]
+            get;
+        }
+
+        bool IsConnected
+        {
+            [MethodImpl(MethodImplOptions.InternalCall)]
+            get;
+        }
+
+        [MethodImpl(MethodImplOptions.InternalCall)]
+        ConnectivityStates GetConnectivity();
+
+        [MethodImpl(MethodImplOptions.InternalCall)]
+        Guid GetConnectionId();
+
+        [MethodImpl(MethodImplOptions.InternalCall)]
+        Guid GetAdapterId();
+
+        [MethodImpl(MethodImplOptions.InternalCall)]
+        DomainType GetDomainType();
+    }
+}
