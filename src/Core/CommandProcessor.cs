@@ -7,6 +7,7 @@ using BelvoVik.Tac.ClientServices.Core.Commands;
 using BelvoVik.Tac.ClientServices.Core.Utils;
 using BelvoVik.Tac.ClientServices.Mac;
 using BelvoVik.Tac.ClientServices.Shared;
+using IHttpResponse = BelvoVik.Tac.ClientServices.Shared.IHttpResponse;
 
 namespace BelvoVik.Tac.ClientServices.Core
 {

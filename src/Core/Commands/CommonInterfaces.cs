@@ -31,6 +31,10 @@ namespace BelvoVik.Tac.ClientServices.Core.Commands
         /// Command has failed.
         /// </summary>
         Failed,
+        /// <summary>
+        /// Command completed, but some of its child commands failed.
+        /// </summary>
+        Error,
     }
 
     /// <summary>

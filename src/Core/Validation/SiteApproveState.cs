@@ -8,5 +8,6 @@ namespace BelvoVik.Tac.ClientServices.Core.Validation
         ApprovedPeriod,
         ApprovedToday,
         ApprovedAlways,
+        NotApproved,
     }
 }

@@ -1,0 +1,119 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Runtime.Serialization.Json;
+using System.Text;
+using BelvoVik.Tac.ClientServices.Core.Validation;
+using BelvoVik.Tac.ClientServices.Mac.Core;
+using BelvoVik.Tac.ClientServices.Mac.Core.SystemDaemon;
+using BelvoVik.Tac.ClientServices.Mac.Core.UserAgent;
+using BelvoVik.Tac.ClientServices.Mac.Shared.Services;
+using CoreFoundation;
+using PortalStandIn;
+using Xunit;
+
+namespace BelvoVik.Tac.Client.Tests
+{
+	/// <summary>
+	/// The user agent (J3) and the system daemon (J4) through their message ports.
+	/// </summary>
+	[Collection("Message ports")]
+	public class ServiceTests : IDisposable
+	{
+		private readonly List<Action> _stops = new List<Action>();
+
+		public ServiceTests()
+		{
+			TestEnvironment.Ensure();
+		}
+
+		public void Dispose()
+		{
+			_stops.ForEach(stop => stop());
+		}
+
+		private void StartAgent()
+		{
+			var agent = new UserAgentWorker();
+			TestEnvironment.RunOnOwnLoop(agent.Start);
+			_stops.Add(agent.Stop);
+		}
+
+		private void StartDaemon()
+		{
+			Directory.CreateDirectory(CommonProperties.UserAgentTargetFolder);
+			var daemon = new DaemonWorker();
+			TestEnvironment.RunOnOwnLoop(daemon.Start);
+			_stops.Add(daemon.Stop);
+		}
+
+		private static Dictionary<string, string> StatusInfo(string portName)
+		{
+			CFMessagePortSendRequestStatus status;
+			var reply = TestEnvironment.Request(portName, 2, "{}", out status);
+			Assert.Equal(CFMessagePortSendRequestStatus.Success, status);
+			using (var stream = new MemoryStream(reply))
+			{
+				return (Dictionary<string, string>)new DataContractJsonSerializer(typeof(Dictionary<string, string>)).ReadObject(stream);
+			}
+		}
+
+		[Fact]
+		public void AgentStatusInfoShowsTheDaemonOnlyWhenItAnswers()
+		{
+			StartAgent();
+
+			var info = StatusInfo(ServiceConfiguration.UserAgentSystemServiceName);
+			Assert.Equal("Running", info["Status:"]);
+			Assert.Equal("1.0.0", info["Version:"]);
+			Assert.Equal("Not running", info["Daemon:"]);
+
+			StartDaemon();
+			Assert.Equal("1.0.0", StatusInfo(ServiceConfiguration.UserAgentSystemServiceName)["Daemon:"]);
+		}
+
+		[Fact]
+		public void AgentStoresAPortalFromACommandUrlOnlyWhenItsDiscoveryDataVerifies()
+		{
+			StartAgent();
+			var good = TestEnvironment.FreePort();
+			var bad = TestEnvironment.FreePort();
+			var tampered = TestEnvironment.Portal.DiscoveryXml(Guid.NewGuid().ToString()).Replace(Portal.Owner, "Someone else");
+			using (var goodPortal = Portal.ServeDiscovery(good, TestEnvironment.Portal.DiscoveryXml(Guid.NewGuid().ToString())))
+			using (var badPortal = Portal.ServeDiscovery(bad, tampered))
+			{
+				foreach (var port in new[] { good, bad })
+				{
+					CFMessagePortSendRequestStatus status;
+					var reply = TestEnvironment.Request(ServiceConfiguration.UserAgentSystemServiceName, 3,
+						"{\"Url\":\"belvovik-tcs://approve?site=http://127.0.0.1:" + port + "\",\"Uid\":0}", out status);
+					Assert.Equal("OK", Encoding.UTF8.GetString(reply));
+				}
+			}
+
+			Assert.Equal(SiteApproveState.ApprovedAlways, SiteDataManager.GetSiteEntryByAddress("http://127.0.0.1:" + good).ApproveState);
+			Assert.Null(SiteDataManager.GetSiteEntryByAddress("http://127.0.0.1:" + bad));
+		}
+
+		[Fact]
+		public void DaemonAnswersStatusInfoAndListsProcessesOnlyForItsServiceKey()
+		{
+			StartDaemon();
+
+			Assert.Equal("1.0.0", StatusInfo(ServiceConfiguration.DaemonSystemServiceName)["Version"]);
+
+			CFMessagePortSendRequestStatus status;
+			var key = File.ReadAllText(CommonProperties.ServiceKeyPath);
+			var list = TestEnvironment.Request(ServiceConfiguration.DaemonSystemServiceName, 3, "{\"ServiceKey\":\"" + key + "\"}", out status);
+			using (var stream = new MemoryStream(list))
+			{
+				var processes = (List<ProcessInfo>)new DataContractJsonSerializer(typeof(List<ProcessInfo>)).ReadObject(stream);
+				Assert.Contains(processes, p => p.Pid == (uint)Process.GetCurrentProcess().Id);
+			}
+
+			Assert.Null(TestEnvironment.Request(ServiceConfiguration.DaemonSystemServiceName, 3, "{\"ServiceKey\":\"wrong\"}", out status));
+			Assert.Equal(CFMessagePortSendRequestStatus.Success, status);
+		}
+	}
+}
