@@ -626,8 +626,20 @@ namespace AppKit
 		/// </summary>
 		private static Type FindClass(string name)
 		{
-			return AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => a.GetTypes()).First(t =>
+			return AppDomain.CurrentDomain.GetAssemblies().SelectMany(LoadableTypes).First(t =>
 				t.GetCustomAttributes(typeof(RegisterAttribute), false).Cast<RegisterAttribute>().Any(r => r.Name == name));
+		}
+
+		private static IEnumerable<Type> LoadableTypes(System.Reflection.Assembly assembly)
+		{
+			try
+			{
+				return assembly.GetTypes();
+			}
+			catch (System.Reflection.ReflectionTypeLoadException e)
+			{
+				return e.Types.Where(t => t != null);
+			}
 		}
 	}
 }

@@ -19,35 +19,8 @@ namespace BelvoVik.Tac.Client.Tests
 	/// The user agent (J3) and the system daemon (J4) through their message ports.
 	/// </summary>
 	[Collection("Message ports")]
-	public class ServiceTests : IDisposable
+	public class ServiceTests : RunningServices
 	{
-		private readonly List<Action> _stops = new List<Action>();
-
-		public ServiceTests()
-		{
-			TestEnvironment.Ensure();
-		}
-
-		public void Dispose()
-		{
-			_stops.ForEach(stop => stop());
-		}
-
-		private void StartAgent()
-		{
-			var agent = new UserAgentWorker();
-			TestEnvironment.RunOnOwnLoop(agent.Start);
-			_stops.Add(agent.Stop);
-		}
-
-		private void StartDaemon()
-		{
-			Directory.CreateDirectory(CommonProperties.UserAgentTargetFolder);
-			var daemon = new DaemonWorker();
-			TestEnvironment.RunOnOwnLoop(daemon.Start);
-			_stops.Add(daemon.Stop);
-		}
-
 		private static Dictionary<string, string> StatusInfo(string portName)
 		{
 			CFMessagePortSendRequestStatus status;

@@ -8,6 +8,8 @@ using System.Text;
 using System.Threading;
 using BelvoVik.Tac.ClientServices.Core;
 using BelvoVik.Tac.ClientServices.Mac.Core;
+using BelvoVik.Tac.ClientServices.Mac.Core.SystemDaemon;
+using BelvoVik.Tac.ClientServices.Mac.Core.UserAgent;
 using BelvoVik.Tac.ClientServices.Shared;
 using BridgeStandIn;
 using CoreFoundation;
@@ -17,8 +19,9 @@ using PortalStandIn;
 namespace BelvoVik.Tac.Client.Tests
 {
 	/// <summary>
-	/// One process-wide setup: HOME and the message port folder in a temporary folder, a client
-	/// certificate made as the installer makes it, and the core initialized with it.
+	/// One process-wide setup (test.runsettings points HOME and the message port folder at a
+	/// temporary folder): no stored sites, a client certificate made as the installer makes it, and
+	/// the core initialized with it.
 	/// </summary>
 	internal class TestEnvironment : ICoreHostManager
 	{
@@ -28,13 +31,17 @@ namespace BelvoVik.Tac.Client.Tests
 		public static readonly Portal Portal;
 		public static readonly ClientServicesCore Core = new ClientServicesCore();
 		public static readonly string CoreVersionId;
+		private static Thread _mainLoop;
 		public static readonly string ClientCertificatePublicKey;
 
 		static TestEnvironment()
 		{
 			Directory.CreateDirectory(Root);
-			Environment.SetEnvironmentVariable("HOME", Path.Combine(Root, "home"));
-			Environment.SetEnvironmentVariable("CFMESSAGEPORT_DIR", Path.Combine(Root, "ports"));
+			var sites = Path.Combine(Environment.GetEnvironmentVariable("HOME"), "Library/Preferences/BelvoVik TAC/agt-settings.xml");
+			if (sites.StartsWith(Path.GetTempPath(), StringComparison.Ordinal))
+			{
+				File.Delete(sites);
+			}
 			Portal = new Portal(Path.GetDirectoryName(typeof(TestEnvironment).Assembly.Location));
 
 			using (var password = new SecureString())
@@ -54,6 +61,36 @@ namespace BelvoVik.Tac.Client.Tests
 
 		public static void Ensure()
 		{
+		}
+
+		/// <summary>
+		/// Runs the main run loop on a thread of its own, once.
+		/// </summary>
+		public static void StartMainLoop()
+		{
+			lock (Core)
+			{
+				if (_mainLoop == null)
+				{
+					_mainLoop = new Thread(() => CFRunLoop.Main.Run()) { IsBackground = true };
+					_mainLoop.Start();
+				}
+			}
+		}
+
+		public static void OnMainThread(Action action)
+		{
+			StartMainLoop();
+			new NSObject().InvokeOnMainThread(action);
+		}
+
+		public static void WaitUntil(Func<bool> condition, int seconds)
+		{
+			var end = DateTime.UtcNow.AddSeconds(seconds);
+			while (!condition() && DateTime.UtcNow < end)
+			{
+				Thread.Sleep(100);
+			}
 		}
 
 		public static string NewOrigin()
@@ -154,6 +191,40 @@ namespace BelvoVik.Tac.Client.Tests
 		public object CustomInvoke(string invocationName, object[] parameters)
 		{
 			return null;
+		}
+	}
+
+	/// <summary>
+	/// Starts the user agent and the system daemon, each on its own run loop, and stops them after
+	/// the test.
+	/// </summary>
+	public abstract class RunningServices : IDisposable
+	{
+		private readonly List<Action> _stops = new List<Action>();
+
+		protected RunningServices()
+		{
+			TestEnvironment.Ensure();
+		}
+
+		public void Dispose()
+		{
+			_stops.ForEach(stop => stop());
+		}
+
+		internal void StartAgent()
+		{
+			var agent = new UserAgentWorker();
+			TestEnvironment.RunOnOwnLoop(agent.Start);
+			_stops.Add(agent.Stop);
+		}
+
+		internal void StartDaemon()
+		{
+			Directory.CreateDirectory(CommonProperties.UserAgentTargetFolder);
+			var daemon = new DaemonWorker();
+			TestEnvironment.RunOnOwnLoop(daemon.Start);
+			_stops.Add(daemon.Stop);
 		}
 	}
 }
