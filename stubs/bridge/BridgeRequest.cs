@@ -1,6 +1,7 @@
 // Part of the stand-in for the HTTPS bridge host: one HTTP request as the core receives it.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
@@ -21,17 +22,40 @@ namespace BridgeStandIn
 			ConnectionId = UniqueId;
 		}
 
-		public static BridgeRequest From(HttpListenerRequest request)
+		/// <summary>
+		/// Reads the request line, the headers and a body of Content-Length bytes.
+		/// </summary>
+		public static BridgeRequest Read(Stream stream, IPEndPoint remote, IPEndPoint local)
 		{
-			var body = new System.IO.MemoryStream();
-			request.InputStream.CopyTo(body);
-			return new BridgeRequest(request.HttpMethod, request.RawUrl,
-				request.Headers.AllKeys.Select(k => new KeyValuePair<string, string>(k, request.Headers[k])), body.ToArray())
+			var requestLine = ReadLine(stream).Split(' ');
+			var headers = new List<KeyValuePair<string, string>>();
+			string line;
+			while ((line = ReadLine(stream)).Length > 0)
 			{
-				RemoteEndPoint = request.RemoteEndPoint,
-				LocalEndPoint = request.LocalEndPoint,
-				ContentEncoding = request.ContentEncoding,
-			};
+				var colon = line.IndexOf(':');
+				headers.Add(new KeyValuePair<string, string>(line.Substring(0, colon), line.Substring(colon + 1).Trim()));
+			}
+
+			var length = headers.Where(h => h.Key.Equals("Content-Length", StringComparison.OrdinalIgnoreCase)).Select(h => int.Parse(h.Value)).FirstOrDefault();
+			var body = new byte[length];
+			for (int read = 0; read < length;)
+			{
+				read += stream.Read(body, read, length - read);
+			}
+
+			return new BridgeRequest(requestLine[0], requestLine[1], headers, body) { RemoteEndPoint = remote, LocalEndPoint = local };
+		}
+
+		private static string ReadLine(Stream stream)
+		{
+			var line = new StringBuilder();
+			int b;
+			while ((b = stream.ReadByte()) >= 0 && b != '\n')
+			{
+				line.Append((char)b);
+			}
+
+			return line.ToString().TrimEnd('\r');
 		}
 
 		public bool HasRequestBody
@@ -46,7 +70,7 @@ namespace BridgeStandIn
 
 		public byte[] Body { get; private set; }
 
-		public Encoding ContentEncoding { get; private set; } = Encoding.UTF8;
+		public Encoding ContentEncoding { get; } = Encoding.UTF8;
 
 		public bool IsSecureConnection
 		{

@@ -6,6 +6,8 @@ using System.Configuration;
 using System.IO;
 using System.Collections.Generic;
 using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using BelvoVik.Tac.ClientServices.Core;
 using BelvoVik.Tac.ClientServices.Mac.Core;
@@ -25,51 +27,52 @@ namespace BridgeStandIn
 			var certificateFile = ConfigurationManager.AppSettings["ClientCertificateFile"];
 			File.WriteAllBytes(certificateFile, Convert.FromBase64String(ClientServicesCore.ClientCertificatePublicKey));
 
-			var listener = new HttpListener();
-			listener.Prefixes.Add("http://127.0.0.1:" + ConfigurationManager.AppSettings["Port"] + "/");
+			var port = int.Parse(ConfigurationManager.AppSettings["Port"]);
+			var listener = new TcpListener(IPAddress.Loopback, port);
 			listener.Start();
-			Console.WriteLine("Core " + core.VersionId + " serving " + "http://127.0.0.1:" + ConfigurationManager.AppSettings["Port"] + "/" + "; client certificate in " + certificateFile);
+			Console.WriteLine("Core " + core.VersionId + " serving http://127.0.0.1:" + port + "/; client certificate in " + certificateFile);
 
 			new Thread(() =>
 			{
 				while (true)
 				{
-					var context = listener.GetContext();
-					ThreadPool.QueueUserWorkItem(_ => Answer(core, context));
+					var client = listener.AcceptTcpClient();
+					new Thread(() => Answer(core, client)) { IsBackground = true }.Start();
 				}
 			}) { IsBackground = true }.Start();
 
 			CFRunLoop.Main.Run();
 		}
 
-		private static void Answer(ClientServicesCore core, HttpListenerContext context)
+		/// <summary>
+		/// One request a connection; Abort resets the connection.
+		/// </summary>
+		private static void Answer(ClientServicesCore core, TcpClient client)
 		{
-			var response = core.ProcessHttpRequest(BridgeRequest.From(context.Request));
-			Console.WriteLine(context.Request.HttpMethod + " " + context.Request.RawUrl + " -> " + (response.Abort ? "Abort" : response.StatusCode.ToString()));
-			if (response.Abort)
+			using (client)
 			{
-				context.Response.Abort();
-				return;
-			}
-
-			context.Response.StatusCode = response.StatusCode;
-			context.Response.StatusDescription = response.StatusMessage;
-			foreach (var header in response.Headers)
-			{
-				if (header.Name.Equals("Content-Type", StringComparison.OrdinalIgnoreCase))
+				var stream = client.GetStream();
+				var request = BridgeRequest.Read(stream, (IPEndPoint)client.Client.RemoteEndPoint, (IPEndPoint)client.Client.LocalEndPoint);
+				var response = core.ProcessHttpRequest(request);
+				Console.WriteLine(request.Method + " " + request.RawUrl.Split('?')[0] + " -> " + (response.Abort ? "Abort" : response.StatusCode.ToString()));
+				if (response.Abort)
 				{
-					context.Response.ContentType = header.Value;
+					client.Client.LingerState = new LingerOption(true, 0);
+					return;
 				}
-				else
-				{
-					context.Response.Headers.Add(header.Name, header.Value);
-				}
-			}
 
-			var body = response.Body ?? new byte[0];
-			context.Response.ContentLength64 = body.Length;
-			context.Response.OutputStream.Write(body, 0, body.Length);
-			context.Response.Close();
+				var body = response.Body ?? new byte[0];
+				var head = new StringBuilder("HTTP/1.1 " + response.StatusCode + " " + response.StatusMessage + "\r\n");
+				foreach (var header in response.Headers)
+				{
+					head.Append(header.Name + ": " + header.Value + "\r\n");
+				}
+
+				head.Append("Content-Length: " + body.Length + "\r\nConnection: close\r\n\r\n");
+				var headBytes = Encoding.ASCII.GetBytes(head.ToString());
+				stream.Write(headBytes, 0, headBytes.Length);
+				stream.Write(body, 0, body.Length);
+			}
 		}
 
 		public string GetSystemId()

@@ -1,0 +1,44 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Security.Cryptography.X509Certificates;
+using Xunit;
+
+namespace BelvoVik.Tac.Client.Tests
+{
+	/// <summary>
+	/// The post-install step's client certificate (J6) and app removal (J7).
+	/// </summary>
+	public class InstallTests
+	{
+		public InstallTests()
+		{
+			TestEnvironment.Ensure();
+		}
+
+		[Fact]
+		public void InstallersClientCertificateOpensWithTheSystemIdPassword()
+		{
+			var certificate = new X509Certificate2(File.ReadAllBytes(TestEnvironment.CertificatePath), "TAC" + TestEnvironment.SystemId.Substring(0, 7));
+
+			Assert.True(certificate.HasPrivateKey);
+			Assert.Equal("CN=TAC-CS:" + TestEnvironment.SystemId, certificate.Subject);
+			Assert.Equal(Convert.ToBase64String(certificate.RawData), TestEnvironment.ClientCertificatePublicKey);
+		}
+
+		[Fact]
+		public void AppRemoveLogsTheRemovalAndExits()
+		{
+			var log = "/tmp/BelvoVik_TCS-4.log";
+			File.Delete(log);
+			var program = Path.Combine(Path.GetDirectoryName(typeof(InstallTests).Assembly.Location), "BelvoVik TAC Client.exe");
+			using (var process = Process.Start(new ProcessStartInfo("mono", "\"" + program + "\" 4") { UseShellExecute = false }))
+			{
+				Assert.True(process.WaitForExit(30000));
+				Assert.Equal(0, process.ExitCode);
+			}
+
+			Assert.Contains("App remove detected", File.ReadAllText(log));
+		}
+	}
+}
