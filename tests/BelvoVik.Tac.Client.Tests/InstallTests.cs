@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography.X509Certificates;
 using Xunit;
@@ -31,12 +30,7 @@ namespace BelvoVik.Tac.Client.Tests
 		{
 			var log = "/tmp/BelvoVik_TCS-4.log";
 			File.Delete(log);
-			var program = Path.Combine(Path.GetDirectoryName(typeof(InstallTests).Assembly.Location), "BelvoVik TAC Client.exe");
-			using (var process = Process.Start(new ProcessStartInfo("mono", "\"" + program + "\" 4") { UseShellExecute = false }))
-			{
-				Assert.True(process.WaitForExit(30000));
-				Assert.Equal(0, process.ExitCode);
-			}
+			Assert.Equal(0, TestEnvironment.RunProgram("4"));
 
 			Assert.Contains("App remove detected", File.ReadAllText(log));
 		}

@@ -84,6 +84,24 @@ namespace BelvoVik.Tac.Client.Tests
 			new NSObject().InvokeOnMainThread(action);
 		}
 
+		/// <summary>
+		/// Runs the program from the build output under Mono with no input; its exit code.
+		/// </summary>
+		public static int RunProgram(string arguments)
+		{
+			var program = Path.Combine(Path.GetDirectoryName(typeof(TestEnvironment).Assembly.Location), "BelvoVik TAC Client.exe");
+			var start = new System.Diagnostics.ProcessStartInfo("mono", "\"" + program + "\" " + arguments)
+			{
+				UseShellExecute = false,
+				RedirectStandardInput = true,
+			};
+			using (var process = System.Diagnostics.Process.Start(start))
+			{
+				process.StandardInput.Close();
+				return process.WaitForExit(30000) ? process.ExitCode : -1;
+			}
+		}
+
 		public static void WaitUntil(Func<bool> condition, int seconds)
 		{
 			var end = DateTime.UtcNow.AddSeconds(seconds);

@@ -1,6 +1,4 @@
 using System;
-using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
@@ -56,18 +54,7 @@ namespace BelvoVik.Tac.Client.Tests
 			var port = TestEnvironment.FreePort();
 			using (Portal.ServeDiscovery(port, TestEnvironment.Portal.DiscoveryXml(Guid.NewGuid().ToString())))
 			{
-				var program = Path.Combine(Path.GetDirectoryName(typeof(WindowTests).Assembly.Location), "BelvoVik TAC Client.exe");
-				var start = new ProcessStartInfo("mono", "\"" + program + "\" belvovik-tcs://approve?site=http://127.0.0.1:" + port)
-				{
-					UseShellExecute = false,
-					RedirectStandardInput = true,
-				};
-				using (var process = Process.Start(start))
-				{
-					process.StandardInput.Close();
-					Assert.True(process.WaitForExit(30000));
-					Assert.Equal(0, process.ExitCode);
-				}
+				Assert.Equal(0, TestEnvironment.RunProgram("belvovik-tcs://approve?site=http://127.0.0.1:" + port));
 			}
 
 			Assert.Equal(SiteApproveState.ApprovedAlways, SiteDataManager.GetSiteEntryByAddress("http://127.0.0.1:" + port).ApproveState);
