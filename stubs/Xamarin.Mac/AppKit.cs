@@ -313,7 +313,6 @@ namespace AppKit
 
 	public enum NSWindowCollectionBehavior
 	{
-		Default = 0,
 		CanJoinAllSpaces = 1,
 	}
 
@@ -334,7 +333,7 @@ namespace AppKit
 
 		public NSWindowCollectionBehavior CollectionBehavior { get; set; }
 
-		public string Title { get; internal set; }
+		internal string Title { get; set; }
 
 		public NSView ContentView { get; internal set; }
 
@@ -472,7 +471,6 @@ namespace AppKit
 	{
 		Warning = 0,
 		Informational = 1,
-		Critical = 2,
 	}
 
 	public class NSAlert : NSObject

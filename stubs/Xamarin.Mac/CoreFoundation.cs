@@ -199,8 +199,6 @@ namespace CoreFoundation
 		SendTimeout = -1,
 		ReceiveTimeout = -2,
 		IsInvalid = -3,
-		TransportError = -4,
-		BecameInvalidError = -5,
 	}
 
 	/// <summary>

@@ -213,7 +213,7 @@ namespace Foundation
 
 		internal string ContentsPath { get; private set; }
 
-		public string ResourcePath { get; private set; }
+		internal string ResourcePath { get; private set; }
 
 		/// <summary>
 		/// The string values of Info.plist's top dictionary.
