@@ -102,7 +102,7 @@ namespace BelvoVik.Tac.ClientServices.Core
 			}
 			catch (Exception ex)
 			{
-				Monitor.Error("{0}: Request processing error.\n" + ex, httpRequest.UniqueId);
+				Monitor.Error("{0}: Request processing error.\n{1}", httpRequest.UniqueId, ex);
 				return CreateResetReponse();
 			}
 			finally

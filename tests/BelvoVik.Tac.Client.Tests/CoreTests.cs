@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using BelvoVik.Tac.ClientServices.Core;
 using BelvoVik.Tac.ClientServices.Core.Validation;
 using BelvoVik.Tac.ClientServices.Shared;
 using PortalStandIn;
@@ -59,6 +60,8 @@ namespace BelvoVik.Tac.Client.Tests
 			var path = "/" + TestEnvironment.CoreVersionId + "/HealthCheck/";
 			var forged = path + "?sig=" + Uri.EscapeDataString(Portal.Ascii85Encode(TestEnvironment.Portal.Sign(path + "x")));
 			Assert.True(TestEnvironment.Send("POST", _origin, "HealthCheck", url: forged).Abort);
+			var extended = TestEnvironment.Portal.SignedUrl(path).Replace("/?", "/x?");
+			Assert.True(TestEnvironment.Send("POST", _origin, "HealthCheck", url: extended).Abort);
 
 			var blocked = TestEnvironment.NewOrigin();
 			SiteDataManager.AddNewSite(blocked, SiteApproveState.BlockedPermanently, 0, Guid.NewGuid().ToString(),
@@ -83,6 +86,12 @@ namespace BelvoVik.Tac.Client.Tests
 			Assert.True(hashMatches);
 			Assert.Contains("\"ResultSet\":{\"HealthCheck\":{", json);
 			Assert.Contains("\"Status\":\"Running\"", json);
+		}
+
+		[Fact]
+		public void ResponseThatMustBeEncryptedIsNeverSentPlain()
+		{
+			Assert.Throws<InvalidOperationException>(() => BelvoVik.Tac.ClientServices.Core.Commands.CommandResponse.Ok("{}").WriteTo(new HttpResponse(), true, ""));
 		}
 
 		[Fact]

@@ -1,6 +1,12 @@
 using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
 using System.Security;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Xml;
 using BelvoVik.Tac.ClientServices.Core.Utils;
 using BelvoVik.Tac.ClientServices.Core.Validation;
 using Xunit;
@@ -9,7 +15,7 @@ namespace BelvoVik.Tac.Client.Tests
 {
 	/// <summary>
 	/// The rules the core's jobs rest on: the signature's Ascii85, the refusal to decrypt for a
-	/// site that isn't valid now, and the certificate chain check of stored sites.
+	/// site that isn't valid now, the certificate chain check of stored sites and the sites file.
 	/// </summary>
 	public class RuleTests
 	{
@@ -55,6 +61,50 @@ namespace BelvoVik.Tac.Client.Tests
 
 			Assert.Equal(SiteApproveState.ApprovedAlways, SiteDataManager.GetSiteEntryByAddress(trusted).ApproveState);
 			Assert.Equal(SiteApproveState.Blocked, SiteDataManager.GetSiteEntryByAddress(foreign).ApproveState);
+		}
+
+		[Fact]
+		public void AddingASiteWritesOnlyTheCurrentUsersSites()
+		{
+			var certificate = Convert.ToBase64String(TestEnvironment.Portal.SiteCertificate.RawData);
+			var others = TestEnvironment.NewOrigin() + "/";
+			SiteDataManager.AddNewSite(TestEnvironment.NewOrigin(), SiteApproveState.ApprovedAlways, 0, Guid.NewGuid().ToString(), certificate);
+			var file = Path.Combine(Environment.GetEnvironmentVariable("HOME"), "Library/Preferences/BelvoVik TAC/agt-settings.xml");
+			var doc = new XmlDocument();
+			doc.Load(file);
+			var user = doc.SelectSingleNode("//root/users").AppendChild(doc.CreateElement("user"));
+			user.InnerXml = "<id>other</id><sites><site><guid>" + Guid.NewGuid() + "</guid><address>" + others + "</address><approveDate>" +
+				DateTime.UtcNow.ToString("O") + "</approveDate><approveState>5</approveState><approvePeriod>0</approvePeriod><cert>" + certificate +
+				"</cert><certRecheck>" + DateTime.UtcNow.ToString("O") + "</certRecheck></site></sites>";
+			doc.Save(file);
+
+			SiteDataManager.AddNewSite(TestEnvironment.NewOrigin(), SiteApproveState.ApprovedAlways, 0, Guid.NewGuid().ToString(), certificate);
+
+			doc.Load(file);
+			var addresses = doc.SelectNodes("//root/users/user/sites/site/address").Cast<XmlNode>().Select(n => n.InnerText);
+			Assert.Equal(1, addresses.Count(a => a == others));
+			Assert.Equal(SiteApproveState.ApprovedAlways, SiteDataManager.GetSiteEntryByAddress(others).ApproveState);
+		}
+
+		[Fact]
+		public void AddingASiteWhileALoaderWaitsForTheSitesFileDoesNotDeadlock()
+		{
+			var certificate = Convert.ToBase64String(TestEnvironment.Portal.SiteCertificate.RawData);
+			var origin = TestEnvironment.NewOrigin();
+			using (var fileLock = new Mutex(false, "Global\\6DF00D55-B267-42CB-B2A3-A4236E1F3A0A"))
+			{
+				fileLock.WaitOne();
+				SiteDataManager.AddNewSite(TestEnvironment.NewOrigin(), SiteApproveState.ApprovedAlways, 0, Guid.NewGuid().ToString(), certificate);
+				var loader = Task.Run(() => SiteDataManager.GetSiteEntryByAddress(origin));
+				Thread.Sleep(500);
+
+				var watch = Stopwatch.StartNew();
+				SiteDataManager.AddNewSite(origin, SiteApproveState.ApprovedAlways, 0, Guid.NewGuid().ToString(), certificate);
+				fileLock.ReleaseMutex();
+
+				Assert.True(watch.Elapsed < TimeSpan.FromSeconds(10));
+				Assert.Equal(SiteApproveState.ApprovedAlways, loader.Result.ApproveState);
+			}
 		}
 	}
 }

@@ -65,11 +65,13 @@ namespace BelvoVik.Tac.ClientServices.Core.Commands {
         private static string DumpRunningCommands() {
             var sb = new StringBuilder(10);
             int counter = 0;
-            foreach (var runningCommand in RunningCommands) {
-                ++counter;
-                var row = string.Format("{2:000}, Name: {0}, State: {1}", 
-                    runningCommand.GetType().Name, runningCommand.State, counter);
-                sb.AppendLine(row);
+            lock (RunningCommands) {
+                foreach (var runningCommand in RunningCommands) {
+                    ++counter;
+                    var row = string.Format("{2:000}, Name: {0}, State: {1}", 
+                        runningCommand.GetType().Name, runningCommand.State, counter);
+                    sb.AppendLine(row);
+                }
             }
 
             return sb.ToString();
@@ -92,7 +94,7 @@ namespace BelvoVik.Tac.ClientServices.Core.Commands {
                 {
                     if (currentTry == 100)
                     {
-                        Monitor.Info("Unable to shutdown CommandInterpreter gracefully. Timeout expired. Running commands list:\n", DumpRunningCommands());
+                        Monitor.Info("Unable to shutdown CommandInterpreter gracefully. Timeout expired. Running commands list:\n{0}", DumpRunningCommands());
                         break;
                     }
                     else
@@ -307,7 +309,7 @@ namespace BelvoVik.Tac.ClientServices.Core.Commands {
                         response = new CommandResponse();
                         response.StatusCode = HttpStatusCode.PartialContent;
                         if (command.Result == null) {
-                            response.StatusDescription = command.Result.Message;
+                            response.StatusDescription = "Partial Content";
                         } else {
                             response.Body = command.Result.ToJsonString();
                         }

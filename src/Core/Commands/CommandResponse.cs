@@ -33,7 +33,7 @@ namespace BelvoVik.Tac.ClientServices.Core.Commands {
                 httpResponse.Headers.Add(new HttpHeader("Content-Type", "application/json"));
                 // When encryption is requested, a body is never sent in plain form. Either the
                 // site is found with a certificate, or this method throws.
-                if (encryptResponseBody && !string.IsNullOrEmpty(origin)) {
+                if (encryptResponseBody) {
                     string siteHost = origin;
                         // Stored site addresses end with a slash, so the origin is normalized
                         // before the case-insensitive comparison.

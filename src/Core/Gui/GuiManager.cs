@@ -182,8 +182,9 @@ namespace BelvoVik.Tac.ClientServices.Core.Gui
                     // wait for gui app to close
                     if (guiPid != 0)
                     {
-                        // Keeps waiting in 20-second steps until the GUI exits, with no overall
-                        // limit; a process that is already gone ends the loop.
+                        // Waits in 20-second steps for up to 120 seconds until the GUI exits; a
+                        // process that is already gone ends the loop.
+                        bt = DateTime.UtcNow;
                         do
                         {
                             try
@@ -203,7 +204,7 @@ namespace BelvoVik.Tac.ClientServices.Core.Gui
 
                                 break;
                             }
-                        } while (true);
+                        } while (DateTime.UtcNow.Subtract(bt).TotalSeconds < 120);
                     }
 
                     // cleanup temp directory - try many time (eg. the client may stay in our folder)

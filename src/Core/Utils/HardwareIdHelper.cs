@@ -171,12 +171,12 @@ namespace BelvoVik.Tac.ClientServices.Core.Utils
                 // command can return
                 // 1 byte, 2 bytes, 4 bytes, 8 bytes
 
-                pLen = Marshal.AllocHGlobal(sizeof(int));
+                pLen = Marshal.AllocHGlobal(IntPtr.Size);
 
                 // Passing a null output buffer makes sysctlbyname report the required size through
                 // pLen.
                 callRes = sysctlbyname(property, IntPtr.Zero, pLen, IntPtr.Zero, 0);
-                length = Marshal.ReadInt32(pLen);
+                length = (int)Marshal.ReadIntPtr(pLen);
 
                 Tracer.WriteLineWithCallerInfo("length: " + length + ". callRes: " + callRes + ".", TraceLevel.Info);
 

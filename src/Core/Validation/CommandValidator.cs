@@ -537,10 +537,10 @@ namespace BelvoVik.Tac.ClientServices.Core.Validation
                     return SignatureValidationResult.Invalid;
                 }
 
-                // The signed data runs from the first slash through the last slash, so the query
-                // string (including sig and crt) is excluded. Example: "/v1/Run/arg/?sig=X" signs
-                // "/v1/Run/arg/"; any text after the last slash is not covered.
-                String dataToSign = rawUrl.Substring(index1, index2 - index1 + 1);
+                // The signed data runs from the first slash up to the query, so the query string
+                // (including sig and crt) is excluded. Example: "/v1/Run/arg/?sig=X" signs
+                // "/v1/Run/arg/".
+                String dataToSign = rawUrl.Substring(index1, index - index1);
 
                 ISigner signer = SignerUtilities.GetSigner(SignatureHashAlgorithm);
                 Org.BouncyCastle.X509.X509Certificate bCert = DotNetUtilities.FromX509Certificate(certificate);

@@ -94,7 +94,7 @@ namespace BelvoVik.Tac.ClientServices.Core.Validation
                         string swpSiteAddress = siteAddress;
                         if(!swpSiteAddress.EndsWith("/"))
                             swpSiteAddress += "/";
-                        List<SiteEntry> sites = LoadSitesInternal();
+                        List<SiteEntry> sites = LoadSitesInternal(UserManager.GetCurrentUserUniqueId());
                         SiteEntry entry = null;
                         bool existFlag = false;
                         foreach(SiteEntry e in sites)
@@ -271,27 +271,42 @@ namespace BelvoVik.Tac.ClientServices.Core.Validation
         /// </summary>
         public static List<SiteEntry> LoadSites()
         {
-            lock(Cache)
+            using(Mutex mutex = new Mutex(false,
+                "Global\\" +
+                LockMutexId))
             {
-                List<SiteEntry> sites;
-                string key = String.Empty;
-                if(Cache.TryGetValue(key, out sites))
-                    return sites;
-                // The read happens under the Cache lock and then the file mutex. Any code that
-                // takes them in the opposite order could deadlock.
-                sites = LoadSitesInternal();
-                if(Cache.ContainsKey(key))
-                    Cache.Remove(key);
-                Cache.Add(key, sites);
-                return sites;
+                // A wait that times out returns an empty list without caching it.
+                if(!SafeMutexWaitOne(mutex))
+                    return new List<SiteEntry>();
+                try
+                {
+                    lock(Cache)
+                    {
+                        List<SiteEntry> sites;
+                        string key = String.Empty;
+                        if(Cache.TryGetValue(key, out sites))
+                            return sites;
+                        // The read happens under the file mutex and then the Cache lock, the order in
+                        // which AddNewSite and SaveSites take them.
+                        sites = LoadSitesInternal();
+                        if(Cache.ContainsKey(key))
+                            Cache.Remove(key);
+                        Cache.Add(key, sites);
+                        return sites;
+                    }
+                }
+                finally
+                {
+                    mutex.ReleaseMutex();
+                }
             }
         }
 
         /// <summary>
-        /// Reads every user's sites. Entries that fail to parse are logged and skipped, and one bad
-        /// site does not stop the rest.
+        /// Reads every user's sites, or only those of the user with the given id. Entries that fail
+        /// to parse are logged and skipped, and one bad site does not stop the rest.
         /// </summary>
-        private static List<SiteEntry> LoadSitesInternal()
+        private static List<SiteEntry> LoadSitesInternal(string userId = null)
         {
             using(Mutex mutex = new Mutex(false,
                 "Global\\" +
@@ -314,83 +329,84 @@ namespace BelvoVik.Tac.ClientServices.Core.Validation
                         bool alreadyExists = false;
                         List<X509Certificate2> caChain = new List<X509Certificate2>();
                         foreach(XmlNode uNode in doc.SelectNodes("//root/users/user"))
-                            foreach(XmlNode siteNode in uNode.SelectNodes("sites/site"))
-                            {
-                                try
+                            if(userId == null || StringComparer.OrdinalIgnoreCase.Equals(uNode.SelectSingleNode("id").InnerText, userId))
+                                foreach(XmlNode siteNode in uNode.SelectNodes("sites/site"))
                                 {
-                                    alreadyExists = false;
-                                    SiteEntry se = new SiteEntry();
-                                    se.Address = siteNode.SelectSingleNode("address").InnerText;
-                                    if(se.Address != null && !se.Address.EndsWith("/", StringComparison.Ordinal))
-                                        se.Address += "/";
-                                    se.Guid = siteNode.SelectSingleNode("guid").InnerText;
-                                    se.ApproveDateUtc =
-                                        DateTime.Parse(siteNode.SelectSingleNode("approveDate").InnerText).ToUniversalTime();
-                                    se.ApproveState = (SiteApproveState)Int32.Parse(siteNode.SelectSingleNode("approveState").InnerText);
-                                    se.ApprovePeriod = Int32.Parse(siteNode.SelectSingleNode("approvePeriod").InnerText);
-                                    se.Certificate = siteNode.SelectSingleNode("cert").InnerText;
-                                    se.CertificateRecheck = DateTime.Parse(siteNode.SelectSingleNode("certRecheck").InnerText);
-                                    bool certValid = true;
-                                    if(!String.IsNullOrEmpty(se.Certificate) && se.CertificateBytes != null && se.CertificateBytes.Length > 0)
+                                    try
                                     {
-                                        // Chain order is site cert, then the TAC CA, then the
-                                        // root. Each link must be valid now and signed by the next
-                                        // one; the last, the root, is checked against its own key.
-                                        caChain.Clear();
-                                        caChain.Add(se.CertificateObj);
-                                        caChain.Add(TacCaCert);
-                                        caChain.Add(RootCaCert);
-                                        for(int i = 0; i < caChain.Count; i++)
+                                        alreadyExists = false;
+                                        SiteEntry se = new SiteEntry();
+                                        se.Address = siteNode.SelectSingleNode("address").InnerText;
+                                        if(se.Address != null && !se.Address.EndsWith("/", StringComparison.Ordinal))
+                                            se.Address += "/";
+                                        se.Guid = siteNode.SelectSingleNode("guid").InnerText;
+                                        se.ApproveDateUtc =
+                                            DateTime.Parse(siteNode.SelectSingleNode("approveDate").InnerText).ToUniversalTime();
+                                        se.ApproveState = (SiteApproveState)Int32.Parse(siteNode.SelectSingleNode("approveState").InnerText);
+                                        se.ApprovePeriod = Int32.Parse(siteNode.SelectSingleNode("approvePeriod").InnerText);
+                                        se.Certificate = siteNode.SelectSingleNode("cert").InnerText;
+                                        se.CertificateRecheck = DateTime.Parse(siteNode.SelectSingleNode("certRecheck").InnerText);
+                                        bool certValid = true;
+                                        if(!String.IsNullOrEmpty(se.Certificate) && se.CertificateBytes != null && se.CertificateBytes.Length > 0)
                                         {
-                                            Org.BouncyCastle.X509.X509Certificate bouncyCert =
-                                                DotNetUtilities.FromX509Certificate(caChain[i]);
-                                            // Check if cert is valid now (greater or equal to today).
-                                            if(!bouncyCert.IsValidNow)
+                                            // Chain order is site cert, then the TAC CA, then the
+                                            // root. Each link must be valid now and signed by the next
+                                            // one; the last, the root, is checked against its own key.
+                                            caChain.Clear();
+                                            caChain.Add(se.CertificateObj);
+                                            caChain.Add(TacCaCert);
+                                            caChain.Add(RootCaCert);
+                                            for(int i = 0; i < caChain.Count; i++)
                                             {
-                                                certValid = false;
+                                                Org.BouncyCastle.X509.X509Certificate bouncyCert =
+                                                    DotNetUtilities.FromX509Certificate(caChain[i]);
+                                                // Check if cert is valid now (greater or equal to today).
+                                                if(!bouncyCert.IsValidNow)
+                                                {
+                                                    certValid = false;
+                                                    break;
+                                                }
+                                                // Check if currect cert is signed with upper CA.
+                                                Org.BouncyCastle.X509.X509Certificate bouncyCert2 =
+                                                    DotNetUtilities.FromX509Certificate(i + 1 < caChain.Count ? caChain[i + 1] : caChain[i]);
+                                                try
+                                                {
+                                                    bouncyCert.Verify(bouncyCert2.GetPublicKey());
+                                                }
+                                                catch { certValid = false; break; }
+                                            }
+                                        }
+                                        else
+                                            certValid = false;
+                                        // The first occurrence of an address, across all users, wins.
+                                        // Later duplicates are skipped even if their certificate is
+                                        // valid.
+                                        foreach(SiteEntry e in retVal)
+                                            if(StringComparer.OrdinalIgnoreCase.Equals(e.Address, se.Address))
+                                            {
+                                                alreadyExists = true;
                                                 break;
                                             }
-                                            // Check if currect cert is signed with upper CA.
-                                            Org.BouncyCastle.X509.X509Certificate bouncyCert2 =
-                                                DotNetUtilities.FromX509Certificate(i + 1 < caChain.Count ? caChain[i + 1] : caChain[i]);
-                                            try
-                                            {
-                                                bouncyCert.Verify(bouncyCert2.GetPublicKey());
-                                            }
-                                            catch { certValid = false; break; }
-                                        }
-                                    }
-                                    else
-                                        certValid = false;
-                                    // The first occurrence of an address, across all users, wins.
-                                    // Later duplicates are skipped even if their certificate is
-                                    // valid.
-                                    foreach(SiteEntry e in retVal)
-                                        if(StringComparer.OrdinalIgnoreCase.Equals(e.Address, se.Address))
+                                        if(alreadyExists)
+                                            continue;
+                                        if(!certValid)
                                         {
-                                            alreadyExists = true;
-                                            break;
+                                            // Entries whose certificate is missing or fails the chain
+                                            // are kept but forced to Blocked; a permanent block is
+                                            // left as it is.
+                                            if(se.ApproveState != SiteApproveState.Blocked &&
+                                                se.ApproveState != SiteApproveState.BlockedPermanently)
+                                                se.ApproveState = SiteApproveState.Blocked;
+                                            retVal.Add(se);
+                                            continue;
                                         }
-                                    if(alreadyExists)
-                                        continue;
-                                    if(!certValid)
-                                    {
-                                        // Entries whose certificate is missing or fails the chain
-                                        // are kept but forced to Blocked; a permanent block is
-                                        // left as it is.
-                                        if(se.ApproveState != SiteApproveState.Blocked &&
-                                            se.ApproveState != SiteApproveState.BlockedPermanently)
-                                            se.ApproveState = SiteApproveState.Blocked;
                                         retVal.Add(se);
-                                        continue;
                                     }
-                                    retVal.Add(se);
+                                    catch(Exception e)
+                                    {
+                                        Log.Error("SiteDataManager.LoadSites(). Error: " + e);
+                                    }
                                 }
-                                catch(Exception e)
-                                {
-                                    Log.Error("SiteDataManager.LoadSites(). Error: " + e);
-                                }
-                            }
                         return retVal;
                     }
                     finally
@@ -399,8 +415,7 @@ namespace BelvoVik.Tac.ClientServices.Core.Validation
                     }
                 }
             }
-            // Reached only when the mutex wait times out. The caller then sees an empty list,
-            // which LoadSites caches.
+            // Reached only when the mutex wait times out. The caller then sees an empty list.
             return new List<SiteEntry>();
         }
         #endregion

@@ -21,7 +21,7 @@ namespace BelvoVik.Tac.ClientServices.Core.Commands.Helpers
 
         /// <summary>
         /// Reads the global SMB entry from the SystemConfiguration dynamic store. Returns
-        /// "WORKGROUP" when that entry has no Workgroup value.
+        /// "WORKGROUP" when that entry is missing or has no Workgroup value.
         /// </summary>
         public static string GetWorkgroupName()
         {
@@ -32,7 +32,7 @@ namespace BelvoVik.Tac.ClientServices.Core.Commands.Helpers
                 using (var smbKey = new CFString("State:/Network/Global/SMB"))
                 {
                     var smbData = (NSObject) Runtime.GetNSObject<NSDictionary>(SCDynamicStoreCopyValue(dynamicStoreRef, smbKey.Handle));
-                    NSObject obj = smbData.ValueForKey(new NSString("Workgroup"));
+                    NSObject obj = smbData?.ValueForKey(new NSString("Workgroup"));
 
                     if (obj != null)
                     {

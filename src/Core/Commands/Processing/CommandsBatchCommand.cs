@@ -120,6 +120,11 @@ namespace BelvoVik.Tac.ClientServices.Core.Commands.Processing
                 try
                 {
                     command.Run(cmdContext);
+                    // A child that ends Failed without throwing counts as a throwing one.
+                    if (command.State == CommandState.Failed)
+                    {
+                        throw new InvalidOperationException(string.Format("{0} command failed.", commandName));
+                    }
                 }
                 catch (Exception ex)
                 {
