@@ -66,7 +66,7 @@ namespace BelvoVik.Tac.ClientServices.Mac
 			try
 			{
 				// One retry after one second if the agent reports an error; on success the app
-				// quits at once with no UI.
+				// quits at once with no UI, otherwise the error is shown below.
 				AgentCommunicator.ExecuteCommand(new ProcessCommandUrlCommand() { Url = url, Uid = Installer.GetCurrentUserId() }, 3, out errorMessage);
 
 				if (!String.IsNullOrEmpty(errorMessage))
@@ -75,8 +75,11 @@ namespace BelvoVik.Tac.ClientServices.Mac
 					AgentCommunicator.ExecuteCommand(new ProcessCommandUrlCommand() { Url = url, Uid = Installer.GetCurrentUserId() }, 3, out errorMessage);
 				}
 
-				NSApplication.SharedApplication.Terminate(this);
-				return;
+				if (String.IsNullOrEmpty(errorMessage))
+				{
+					NSApplication.SharedApplication.Terminate(this);
+					return;
+				}
 			}
 			catch(Exception ex)
 			{
@@ -84,8 +87,8 @@ namespace BelvoVik.Tac.ClientServices.Mac
 				errorMessage = "Error processing URL callback: " + ex.Message;
 			}
 
-			// Reached only when an exception was thrown, since every non-throwing path terminates
-			// above.
+			// Reached when the agent still reports an error after the retry, or an exception was
+			// thrown.
 			if (!String.IsNullOrEmpty(errorMessage))
 			{
 				var messageBox = new NSAlert()

@@ -75,10 +75,6 @@ namespace BelvoVik.Tac.ClientServices.Mac
 			tblMain.DataSource = data;
 			tblMain.Delegate = new SystemStatusTableDelegate(data);
 
-			// These handlers are added on every refresh.
-			btnClose.Activated += BtnClose_Activated;
-			btnRefresh.Activated += BtnRefresh_Activated;
-
 			LoadData();
 		}
 
@@ -96,6 +92,8 @@ namespace BelvoVik.Tac.ClientServices.Mac
 			};
 
 			_closeTimer = new Timer(CloseTimerCallback, null, Timeout.Infinite, Timeout.Infinite);
+			btnClose.Activated += BtnClose_Activated;
+			btnRefresh.Activated += BtnRefresh_Activated;
 			RefreshData();
 		}
 		
@@ -228,8 +226,8 @@ namespace BelvoVik.Tac.ClientServices.Mac
 			try
 			{
 				// Runs on a thread-pool thread; each tick reschedules itself only while the window
-				// is open and fewer than AutoCloseTimeout ticks have passed, so the fifth tick
-				// closes the window and stops the timer.
+				// is open, no manual refresh has happened and fewer than AutoCloseTimeout ticks
+				// have passed, so the fifth tick closes the window and stops the timer.
 				_closeTimerTicks++;
 
 				InvokeOnMainThread(new Action(() =>
@@ -246,7 +244,7 @@ namespace BelvoVik.Tac.ClientServices.Mac
 			}
 			finally
 			{
-				if ((!_closed) && (_closeTimerTicks < AutoCloseTimeout))
+				if ((!_closed) && _defaultDataLoad && (_closeTimerTicks < AutoCloseTimeout))
 				{
 					try
 					{

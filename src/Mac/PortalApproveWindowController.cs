@@ -665,7 +665,7 @@ namespace BelvoVik.Tac.ClientServices.Mac
 			}
 
 			_hasSslValidationErrors = true;
-			return true;
+			return false;
 		}
 		
 		#endregion Constructors

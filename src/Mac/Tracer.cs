@@ -58,29 +58,29 @@ namespace BelvoVik.Tac.ClientServices.Mac
 					{
 						using (var reader = new StringReader(contents))
 						{
-							// The line that was read is not used; each pass searches the whole
-							// text, and the value is taken after the first "=" anywhere in it,
+							// Each line that names TraceLevel gives the value after its first "=",
 							// with surrounding whitespace and semicolons trimmed.
-							while (reader.ReadLine() != null)
+							string line;
+							while ((line = reader.ReadLine()) != null)
 							{
-								var indexOfItem = contents.IndexOf("TraceLevel", StringComparison.OrdinalIgnoreCase);
+								var indexOfItem = line.IndexOf("TraceLevel", StringComparison.OrdinalIgnoreCase);
 
 								if (indexOfItem >= 0)
 								{
-									indexOfItem = contents.IndexOf("=", StringComparison.Ordinal);
+									indexOfItem = line.IndexOf("=", StringComparison.Ordinal);
 
 									if (indexOfItem > 0)
-										contents = contents.Substring(indexOfItem + 1);
+										line = line.Substring(indexOfItem + 1);
 
-									contents = contents.Trim('\r', '\n', ' ', '\t', ';');
+									line = line.Trim('\r', '\n', ' ', '\t', ';');
 
-									if (!string.IsNullOrEmpty(contents))
+									if (!string.IsNullOrEmpty(line))
 									{
 										var intValue = 0;
 
 										// Only a defined TraceLevel number is accepted, for
 										// example "TraceLevel=4" selects Verbose.
-										if (int.TryParse(contents, out intValue)
+										if (int.TryParse(line, out intValue)
 											&& Enum.IsDefined(typeof(TraceLevel), intValue))
 										{
 											SetLogLevel((TraceLevel)intValue);

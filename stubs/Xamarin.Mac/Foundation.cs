@@ -252,10 +252,13 @@ namespace Foundation
 	/// <summary>
 	/// Collects what a task writes to it, until the task's stream ends.
 	/// </summary>
+	/// <summary>
+	/// A child's output pipe, read only when asked, as a real pipe is: a child that fills the
+	/// pipe's buffer waits until it is read.
+	/// </summary>
 	public class NSPipe : NSObject
 	{
-		private readonly MemoryStream _buffer = new MemoryStream();
-		private readonly ManualResetEvent _closed = new ManualResetEvent(false);
+		private Stream _source;
 
 		public NSPipe()
 		{
@@ -264,25 +267,18 @@ namespace Foundation
 
 		public NSFileHandle ReadHandle { get; private set; }
 
-		internal void Fill(Stream source)
+		internal void Connect(Stream source)
 		{
-			new Thread(() =>
-			{
-				try
-				{
-					source.CopyTo(_buffer);
-				}
-				finally
-				{
-					_closed.Set();
-				}
-			}) { IsBackground = true }.Start();
+			_source = source;
 		}
 
 		internal byte[] ReadToEnd()
 		{
-			_closed.WaitOne();
-			return _buffer.ToArray();
+			using (var buffer = new MemoryStream())
+			{
+				_source.CopyTo(buffer);
+				return buffer.ToArray();
+			}
 		}
 	}
 
@@ -331,8 +327,8 @@ namespace Foundation
 				RedirectStandardError = StandardError is NSPipe,
 			};
 			_process = Process.Start(startInfo);
-			(StandardOutput as NSPipe)?.Fill(_process.StandardOutput.BaseStream);
-			(StandardError as NSPipe)?.Fill(_process.StandardError.BaseStream);
+			(StandardOutput as NSPipe)?.Connect(_process.StandardOutput.BaseStream);
+			(StandardError as NSPipe)?.Connect(_process.StandardError.BaseStream);
 		}
 
 		public void WaitUntilExit()

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Security.Cryptography.X509Certificates;
+using System.Threading.Tasks;
+using BelvoVik.Tac.ClientServices.Mac.Core;
 using Xunit;
 
 namespace BelvoVik.Tac.Client.Tests
@@ -23,6 +25,15 @@ namespace BelvoVik.Tac.Client.Tests
 			Assert.True(certificate.HasPrivateKey);
 			Assert.Equal("CN=TAC-CS:" + TestEnvironment.SystemId, certificate.Subject);
 			Assert.Equal(Convert.ToBase64String(certificate.RawData), TestEnvironment.ClientCertificatePublicKey);
+		}
+
+		[Fact]
+		public void InstallStepsReadAChildsWholeOutput()
+		{
+			var run = Task.Run(() => Installer.RunProcessWithOutputRedirect("/bin/sh", "-c", "yes x | head -c 200000"));
+
+			Assert.True(run.Wait(TimeSpan.FromSeconds(20)));
+			Assert.Equal(200000, run.Result.Length);
 		}
 
 		[Fact]

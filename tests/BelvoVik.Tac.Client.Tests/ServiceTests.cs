@@ -88,5 +88,35 @@ namespace BelvoVik.Tac.Client.Tests
 			Assert.Null(TestEnvironment.Request(ServiceConfiguration.DaemonSystemServiceName, 3, "{\"ServiceKey\":\"wrong\"}", out status));
 			Assert.Equal(CFMessagePortSendRequestStatus.Success, status);
 		}
+
+		[Fact]
+		public void DaemonStopsForTheInstallerOnlyWithItsServiceKey()
+		{
+			Directory.CreateDirectory(CommonProperties.UserAgentTargetFolder);
+			using (var daemon = TestEnvironment.StartProgram("2"))
+			{
+				try
+				{
+					CFMessagePortSendRequestStatus status = CFMessagePortSendRequestStatus.IsInvalid;
+					TestEnvironment.WaitUntil(() => TestEnvironment.Request(ServiceConfiguration.DaemonSystemServiceName, 2, "{}", out status) != null, 20);
+					File.WriteAllText(CommonProperties.InstallerRunFlagFile, "1");
+
+					TestEnvironment.Request(ServiceConfiguration.DaemonSystemServiceName, 1, "{\"Stop\":true}", out status);
+					Assert.False(daemon.WaitForExit(2000));
+
+					var key = File.ReadAllText(CommonProperties.ServiceKeyPath);
+					TestEnvironment.Request(ServiceConfiguration.DaemonSystemServiceName, 1, "{\"Stop\":true,\"ServiceKey\":\"" + key + "\"}", out status);
+					Assert.True(daemon.WaitForExit(10000));
+				}
+				finally
+				{
+					File.Delete(CommonProperties.InstallerRunFlagFile);
+					if (!daemon.HasExited)
+					{
+						daemon.Kill();
+					}
+				}
+			}
+		}
 	}
 }

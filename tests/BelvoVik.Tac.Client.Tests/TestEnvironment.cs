@@ -85,9 +85,9 @@ namespace BelvoVik.Tac.Client.Tests
 		}
 
 		/// <summary>
-		/// Runs the program from the build output under Mono with no input; its exit code.
+		/// Starts the program from the build output under Mono with no input.
 		/// </summary>
-		public static int RunProgram(string arguments)
+		public static System.Diagnostics.Process StartProgram(string arguments)
 		{
 			var program = Path.Combine(Path.GetDirectoryName(typeof(TestEnvironment).Assembly.Location), "BelvoVik TAC Client.exe");
 			var start = new System.Diagnostics.ProcessStartInfo("mono", "\"" + program + "\" " + arguments)
@@ -95,9 +95,18 @@ namespace BelvoVik.Tac.Client.Tests
 				UseShellExecute = false,
 				RedirectStandardInput = true,
 			};
-			using (var process = System.Diagnostics.Process.Start(start))
+			var process = System.Diagnostics.Process.Start(start);
+			process.StandardInput.Close();
+			return process;
+		}
+
+		/// <summary>
+		/// Runs the program as StartProgram does; its exit code.
+		/// </summary>
+		public static int RunProgram(string arguments)
+		{
+			using (var process = StartProgram(arguments))
 			{
-				process.StandardInput.Close();
 				return process.WaitForExit(30000) ? process.ExitCode : -1;
 			}
 		}

@@ -166,7 +166,11 @@ namespace BelvoVik.Tac.ClientServices.Mac.Core
                 Tracer.WriteLineWithCallerInfo("TMPDIR configured. path: \"" + tmpDirPath + "\".", TraceLevel.Verbose);
 
                 //// Ставим флаг, что скрипт установки выполняется. Это вспомогательный флаг для работы UA.
-                File.WriteAllText("/tmp/belvovik-tcs-install.tmp", "1");
+                File.Delete("/tmp/belvovik-tcs-install.tmp");
+                using (var flag = new FileStream("/tmp/belvovik-tcs-install.tmp", FileMode.CreateNew))
+                {
+                    flag.WriteByte((byte)'1');
+                }
 
                 int execRes = 0;
 
@@ -208,6 +212,7 @@ namespace BelvoVik.Tac.ClientServices.Mac.Core
                     {
                         var msg = new StopDaemonCommand();
                         msg.Stop = true;
+                        msg.ServiceKey = File.ReadAllText(ServiceKeyPath);
                         using (var data = NSData.FromString(CommandHelper.SerializeCommand(msg)))
                         {
                             NSData res;
@@ -254,7 +259,7 @@ namespace BelvoVik.Tac.ClientServices.Mac.Core
                 var output = RunProcessWithOutputRedirect("/bin/launchctl", "unload", "-w", AgentPlistPath);
                 Tracer.WriteLineWithCallerInfo("After agent load #4. Exit: \"" + output + "\".", TraceLevel.Verbose);
 
-                execRes = ExecuteBashScriptElevated("rm -i '" + AgentPlistPath + "'");
+                execRes = ExecuteBashScriptElevated("rm -f '" + AgentPlistPath + "'");
                 Tracer.WriteLineWithCallerInfo("After plist remove. Exit code: " + execRes + ".", TraceLevel.Verbose);
 
                 execRes = ExecuteBashScriptElevated("launchctl stop com.belvovik.launchd.tcs-daemon");
@@ -279,10 +284,10 @@ namespace BelvoVik.Tac.ClientServices.Mac.Core
                 output = RunProcessWithOutputRedirect("/bin/launchctl", "unload", "-w", SystemDaemonPlistPath);
                 Tracer.WriteLineWithCallerInfo("After daemon load #4. Exit: \"" + output + "\".", TraceLevel.Verbose);
 
-                execRes = ExecuteBashScriptElevated("rm -i '" + SystemDaemonPlistPath + "'");
+                execRes = ExecuteBashScriptElevated("rm -f '" + SystemDaemonPlistPath + "'");
                 Tracer.WriteLineWithCallerInfo("After daemon plist remove. Exit code: " + execRes + ".", TraceLevel.Verbose);
 
-                execRes = ExecuteBashScriptElevated("killall -9 BelvoVik TAC Client");
+                execRes = ExecuteBashScriptElevated("killall -9 'BelvoVik TAC Client'");
                 Tracer.WriteLineWithCallerInfo("After process kill. Exit code: " + execRes + ".", TraceLevel.Verbose);
                 execRes = ExecuteBashScriptElevated("killall -9 com.belvovik.launchd.tcs-userd");
                 Tracer.WriteLineWithCallerInfo("After process kill#2. Exit code: " + execRes + ".", TraceLevel.Verbose);
@@ -523,10 +528,10 @@ namespace BelvoVik.Tac.ClientServices.Mac.Core
                             systemtask.StandardError = errPipe;
                             systemtask.Launch();
 
-                            systemtask.WaitUntilExit();
-                            systemtask.Terminate();
                             output = outPipe.ReadHandle.ReadDataToEndOfFile().ToString();
                             string errorString = errPipe.ReadHandle.ReadDataToEndOfFile().ToString();
+                            systemtask.WaitUntilExit();
+                            systemtask.Terminate();
                             if (!string.IsNullOrEmpty(errorString))
                             {
                                 Tracer.WriteLineWithCallerInfo("Error output durign process execute. Path: \"" + processPath + "\". Args: \"" + arg + "\". Error: \"" + errorString + "\".", TraceLevel.Verbose);

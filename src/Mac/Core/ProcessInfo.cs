@@ -80,10 +80,10 @@ namespace BelvoVik.Tac.ClientServices.Mac.Core
 					task.StandardOutput = outPipe;
 					task.StandardError = errorPipe;
 					task.Launch();
-					task.WaitUntilExit();
-					task.Terminate();
 
 					NSData outData = outPipe.ReadHandle.ReadDataToEndOfFile();
+					task.WaitUntilExit();
+					task.Terminate();
 
 					string outString = outData.ToString();
 

@@ -150,7 +150,7 @@ namespace BelvoVik.Tac.ClientServices.Mac.Core.SystemDaemon
 				if (type == 1)
 				{
 					StopDaemonCommand command = CommandHelper.LoadCommand<StopDaemonCommand>(data.ToArray());
-					if (command != null && command.Stop)
+					if (command != null && command.Stop && ValidateServiceKey(command.ServiceKey))
 					{
 						if (File.Exists("/tmp/belvovik-tcs-install.tmp"))
 						{

@@ -8,6 +8,8 @@ namespace BelvoVik.Tac.ClientServices.Mac.Shared.Services.Commands.SystemDaemon
 		{
 			get { return "StopDaemonCommand"; }
 		}
+
+		public string ServiceKey { get; set; }
 	}
 
 	public class DaemonInfoCommand : IServiceCommand
