@@ -3,6 +3,8 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
@@ -24,10 +26,12 @@ namespace PortalStandIn
 		private const string ResponseSalt = "RANDOM_SALT_PLACEHOLDER";
 
 		private readonly AsymmetricCipherKeyPair _siteKey;
+		private readonly X509Certificate2 _tlsCertificate;
 
 		public Portal(string folder)
 		{
 			SiteCertificate = new X509Certificate2(File.ReadAllBytes(Path.Combine(folder, "site-cert.pem")));
+			_tlsCertificate = new X509Certificate2(Path.Combine(folder, "tls-cert.pfx"), string.Empty);
 			using (var reader = new StreamReader(Path.Combine(folder, "site-key.pem")))
 			{
 				_siteKey = (AsymmetricCipherKeyPair)new PemReader(reader).ReadObject();
@@ -86,6 +90,56 @@ namespace PortalStandIn
 				}
 			}) { IsBackground = true }.Start();
 			return listener;
+		}
+
+		/// <summary>
+		/// Serves the document as ServeDiscovery does, over TLS as https://localhost:PORT/ with the
+		/// stand-in TLS certificate (tls-cert.pfx), until the returned socket is closed. A client
+		/// trusts it once tls-cert.pem is in its trust store (cert-sync --user tls-cert.pem).
+		/// </summary>
+		public IDisposable ServeDiscoveryOverTls(int port, string discoveryXml)
+		{
+			var listener = new TcpListener(IPAddress.Loopback, port);
+			listener.Start();
+			new Thread(() =>
+			{
+				while (true)
+				{
+					TcpClient client;
+					try
+					{
+						client = listener.AcceptTcpClient();
+					}
+					catch (Exception)
+					{
+						return;
+					}
+
+					using (client)
+					using (var stream = new SslStream(client.GetStream()))
+					{
+						try
+						{
+							stream.AuthenticateAsServer(_tlsCertificate);
+							var reader = new StreamReader(stream);
+							var found = reader.ReadLine().Split(' ')[1] == "/tacgw/cs-discovery.xml";
+							while (!string.IsNullOrEmpty(reader.ReadLine()))
+							{
+							}
+
+							var body = Encoding.UTF8.GetBytes(found ? discoveryXml : "Not found");
+							var head = Encoding.ASCII.GetBytes("HTTP/1.1 " + (found ? "200 OK" : "404 Not Found") +
+								"\r\nContent-Type: text/xml\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n");
+							stream.Write(head, 0, head.Length);
+							stream.Write(body, 0, body.Length);
+						}
+						catch (Exception)
+						{
+						}
+					}
+				}
+			}) { IsBackground = true }.Start();
+			return listener.Server;
 		}
 
 		public byte[] Sign(string data)

@@ -47,26 +47,29 @@ namespace BelvoVik.Tac.Client.Tests
 		}
 
 		[Fact]
-		public void AgentStoresAPortalFromACommandUrlOnlyWhenItsDiscoveryDataVerifies()
+		public void AgentStoresAPortalFromACommandUrlOnlyWhenItsIdentityAndDiscoveryDataVerify()
 		{
 			StartAgent();
-			var good = TestEnvironment.FreePort();
-			var bad = TestEnvironment.FreePort();
+			var good = "https://localhost:" + TestEnvironment.FreePort();
+			var bad = "https://localhost:" + TestEnvironment.FreePort();
+			var plain = TestEnvironment.FreePort();
 			var tampered = TestEnvironment.Portal.DiscoveryXml(Guid.NewGuid().ToString()).Replace(Portal.Owner, "Someone else");
-			using (var goodPortal = Portal.ServeDiscovery(good, TestEnvironment.Portal.DiscoveryXml(Guid.NewGuid().ToString())))
-			using (var badPortal = Portal.ServeDiscovery(bad, tampered))
+			using (TestEnvironment.Portal.ServeDiscoveryOverTls(new Uri(good).Port, TestEnvironment.Portal.DiscoveryXml(Guid.NewGuid().ToString())))
+			using (TestEnvironment.Portal.ServeDiscoveryOverTls(new Uri(bad).Port, tampered))
+			using (Portal.ServeDiscovery(plain, TestEnvironment.Portal.DiscoveryXml(Guid.NewGuid().ToString())))
 			{
-				foreach (var port in new[] { good, bad })
+				foreach (var site in new[] { good, bad, "http://127.0.0.1:" + plain })
 				{
 					CFMessagePortSendRequestStatus status;
 					var reply = TestEnvironment.Request(ServiceConfiguration.UserAgentSystemServiceName, 3,
-						"{\"Url\":\"belvovik-tcs://approve?site=http://127.0.0.1:" + port + "\",\"Uid\":0}", out status);
+						"{\"Url\":\"belvovik-tcs://approve?site=" + site + "\",\"Uid\":0}", out status);
 					Assert.Equal("OK", Encoding.UTF8.GetString(reply));
 				}
 			}
 
-			Assert.Equal(SiteApproveState.ApprovedAlways, SiteDataManager.GetSiteEntryByAddress("http://127.0.0.1:" + good).ApproveState);
-			Assert.Null(SiteDataManager.GetSiteEntryByAddress("http://127.0.0.1:" + bad));
+			Assert.Equal(SiteApproveState.ApprovedAlways, SiteDataManager.GetSiteEntryByAddress(good).ApproveState);
+			Assert.Null(SiteDataManager.GetSiteEntryByAddress(bad));
+			Assert.Null(SiteDataManager.GetSiteEntryByAddress("http://127.0.0.1:" + plain));
 		}
 
 		[Fact]

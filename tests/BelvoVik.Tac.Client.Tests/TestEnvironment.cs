@@ -20,8 +20,8 @@ namespace BelvoVik.Tac.Client.Tests
 {
 	/// <summary>
 	/// One process-wide setup (test.runsettings points HOME and the message port folder at a
-	/// temporary folder): no stored sites, a client certificate made as the installer makes it, and
-	/// the core initialized with it.
+	/// temporary folder): no stored sites, the stand-in portal's TLS certificate trusted, a client
+	/// certificate made as the installer makes it, and the core initialized with it.
 	/// </summary>
 	internal class TestEnvironment : ICoreHostManager
 	{
@@ -42,7 +42,12 @@ namespace BelvoVik.Tac.Client.Tests
 			{
 				File.Delete(sites);
 			}
-			Portal = new Portal(Path.GetDirectoryName(typeof(TestEnvironment).Assembly.Location));
+			var folder = Path.GetDirectoryName(typeof(TestEnvironment).Assembly.Location);
+			Portal = new Portal(folder);
+			using (var sync = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("cert-sync", "--quiet --user \"" + Path.Combine(folder, "tls-cert.pem") + "\"") { UseShellExecute = false }))
+			{
+				sync.WaitForExit();
+			}
 
 			using (var password = new SecureString())
 			{

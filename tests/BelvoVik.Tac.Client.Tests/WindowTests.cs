@@ -52,12 +52,12 @@ namespace BelvoVik.Tac.Client.Tests
 		{
 			StartAgent();
 			var port = TestEnvironment.FreePort();
-			using (Portal.ServeDiscovery(port, TestEnvironment.Portal.DiscoveryXml(Guid.NewGuid().ToString())))
+			using (TestEnvironment.Portal.ServeDiscoveryOverTls(port, TestEnvironment.Portal.DiscoveryXml(Guid.NewGuid().ToString())))
 			{
-				Assert.Equal(0, TestEnvironment.RunProgram("belvovik-tcs://approve?site=http://127.0.0.1:" + port));
+				Assert.Equal(0, TestEnvironment.RunProgram("belvovik-tcs://approve?site=https://localhost:" + port));
 			}
 
-			Assert.Equal(SiteApproveState.ApprovedAlways, SiteDataManager.GetSiteEntryByAddress("http://127.0.0.1:" + port).ApproveState);
+			Assert.Equal(SiteApproveState.ApprovedAlways, SiteDataManager.GetSiteEntryByAddress("https://localhost:" + port).ApproveState);
 		}
 
 		[Fact]

@@ -84,7 +84,8 @@ namespace BelvoVik.Tac.ClientServices.Mac.Core.UserAgent.CsCommands
                 _loadDataError = ex;
             }
 
-            if (_isValidDataFound)
+            // Only data that came over a connection whose site identity verifies is stored.
+            if (_isValidDataFound && _isValidIdentity)
             {
                 List<SiteEntry> sites = SiteDataManager.LoadSites();
                 bool found = false;
