@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -328,85 +329,85 @@ namespace BelvoVik.Tac.ClientServices.Core.Validation
                         doc.Load(DataFilePath);
                         bool alreadyExists = false;
                         List<X509Certificate2> caChain = new List<X509Certificate2>();
-                        foreach(XmlNode uNode in doc.SelectNodes("//root/users/user"))
-                            if(userId == null || StringComparer.OrdinalIgnoreCase.Equals(uNode.SelectSingleNode("id").InnerText, userId))
-                                foreach(XmlNode siteNode in uNode.SelectNodes("sites/site"))
+                        foreach(XmlNode uNode in doc.SelectNodes("//root/users/user").Cast<XmlNode>()
+                            .Where(n => userId == null || StringComparer.OrdinalIgnoreCase.Equals(n.SelectSingleNode("id").InnerText, userId)))
+                            foreach(XmlNode siteNode in uNode.SelectNodes("sites/site"))
+                            {
+                                try
                                 {
-                                    try
+                                    alreadyExists = false;
+                                    SiteEntry se = new SiteEntry();
+                                    se.Address = siteNode.SelectSingleNode("address").InnerText;
+                                    if(se.Address != null && !se.Address.EndsWith("/", StringComparison.Ordinal))
+                                        se.Address += "/";
+                                    se.Guid = siteNode.SelectSingleNode("guid").InnerText;
+                                    se.ApproveDateUtc =
+                                        DateTime.Parse(siteNode.SelectSingleNode("approveDate").InnerText).ToUniversalTime();
+                                    se.ApproveState = (SiteApproveState)Int32.Parse(siteNode.SelectSingleNode("approveState").InnerText);
+                                    se.ApprovePeriod = Int32.Parse(siteNode.SelectSingleNode("approvePeriod").InnerText);
+                                    se.Certificate = siteNode.SelectSingleNode("cert").InnerText;
+                                    se.CertificateRecheck = DateTime.Parse(siteNode.SelectSingleNode("certRecheck").InnerText);
+                                    bool certValid = true;
+                                    if(!String.IsNullOrEmpty(se.Certificate) && se.CertificateBytes != null && se.CertificateBytes.Length > 0)
                                     {
-                                        alreadyExists = false;
-                                        SiteEntry se = new SiteEntry();
-                                        se.Address = siteNode.SelectSingleNode("address").InnerText;
-                                        if(se.Address != null && !se.Address.EndsWith("/", StringComparison.Ordinal))
-                                            se.Address += "/";
-                                        se.Guid = siteNode.SelectSingleNode("guid").InnerText;
-                                        se.ApproveDateUtc =
-                                            DateTime.Parse(siteNode.SelectSingleNode("approveDate").InnerText).ToUniversalTime();
-                                        se.ApproveState = (SiteApproveState)Int32.Parse(siteNode.SelectSingleNode("approveState").InnerText);
-                                        se.ApprovePeriod = Int32.Parse(siteNode.SelectSingleNode("approvePeriod").InnerText);
-                                        se.Certificate = siteNode.SelectSingleNode("cert").InnerText;
-                                        se.CertificateRecheck = DateTime.Parse(siteNode.SelectSingleNode("certRecheck").InnerText);
-                                        bool certValid = true;
-                                        if(!String.IsNullOrEmpty(se.Certificate) && se.CertificateBytes != null && se.CertificateBytes.Length > 0)
+                                        // Chain order is site cert, then the TAC CA, then the
+                                        // root. Each link must be valid now and signed by the next
+                                        // one; the last, the root, is checked against its own key.
+                                        caChain.Clear();
+                                        caChain.Add(se.CertificateObj);
+                                        caChain.Add(TacCaCert);
+                                        caChain.Add(RootCaCert);
+                                        for(int i = 0; i < caChain.Count; i++)
                                         {
-                                            // Chain order is site cert, then the TAC CA, then the
-                                            // root. Each link must be valid now and signed by the next
-                                            // one; the last, the root, is checked against its own key.
-                                            caChain.Clear();
-                                            caChain.Add(se.CertificateObj);
-                                            caChain.Add(TacCaCert);
-                                            caChain.Add(RootCaCert);
-                                            for(int i = 0; i < caChain.Count; i++)
+                                            Org.BouncyCastle.X509.X509Certificate bouncyCert =
+                                                DotNetUtilities.FromX509Certificate(caChain[i]);
+                                            // Check if cert is valid now (greater or equal to today).
+                                            if(!bouncyCert.IsValidNow)
                                             {
-                                                Org.BouncyCastle.X509.X509Certificate bouncyCert =
-                                                    DotNetUtilities.FromX509Certificate(caChain[i]);
-                                                // Check if cert is valid now (greater or equal to today).
-                                                if(!bouncyCert.IsValidNow)
-                                                {
-                                                    certValid = false;
-                                                    break;
-                                                }
-                                                // Check if currect cert is signed with upper CA.
-                                                Org.BouncyCastle.X509.X509Certificate bouncyCert2 =
-                                                    DotNetUtilities.FromX509Certificate(i + 1 < caChain.Count ? caChain[i + 1] : caChain[i]);
-                                                try
-                                                {
-                                                    bouncyCert.Verify(bouncyCert2.GetPublicKey());
-                                                }
-                                                catch { certValid = false; break; }
-                                            }
-                                        }
-                                        else
-                                            certValid = false;
-                                        // The first occurrence of an address, across all users, wins.
-                                        // Later duplicates are skipped even if their certificate is
-                                        // valid.
-                                        foreach(SiteEntry e in retVal)
-                                            if(StringComparer.OrdinalIgnoreCase.Equals(e.Address, se.Address))
-                                            {
-                                                alreadyExists = true;
+                                                certValid = false;
                                                 break;
                                             }
-                                        if(alreadyExists)
-                                            continue;
-                                        if(!certValid)
-                                        {
-                                            // Entries whose certificate is missing or fails the chain
-                                            // are kept but forced to Blocked; a permanent block is
-                                            // left as it is.
-                                            if(se.ApproveState != SiteApproveState.Blocked &&
-                                                se.ApproveState != SiteApproveState.BlockedPermanently)
-                                                se.ApproveState = SiteApproveState.Blocked;
-                                            retVal.Add(se);
-                                            continue;
+                                            // Check if currect cert is signed with upper CA.
+                                            Org.BouncyCastle.X509.X509Certificate bouncyCert2 =
+                                                DotNetUtilities.FromX509Certificate(i + 1 < caChain.Count ? caChain[i + 1] : caChain[i]);
+                                            try
+                                            {
+                                                bouncyCert.Verify(bouncyCert2.GetPublicKey());
+                                            }
+                                            catch { certValid = false; break; }
                                         }
-                                        retVal.Add(se);
                                     }
-                                    catch(Exception e)
+                                    else
+                                        certValid = false;
+                                    // The first occurrence of an address, across all users, wins.
+                                    // Later duplicates are skipped even if their certificate is
+                                    // valid.
+                                    foreach(SiteEntry e in retVal)
+                                        if(StringComparer.OrdinalIgnoreCase.Equals(e.Address, se.Address))
+                                        {
+                                            alreadyExists = true;
+                                            break;
+                                        }
+                                    if(alreadyExists)
+                                        continue;
+                                    if(!certValid)
                                     {
-                                        Log.Error("SiteDataManager.LoadSites(). Error: " + e);
+                                        // Entries whose certificate is missing or fails the chain
+                                        // are kept but forced to Blocked; a permanent block is
+                                        // left as it is.
+                                        if(se.ApproveState != SiteApproveState.Blocked &&
+                                            se.ApproveState != SiteApproveState.BlockedPermanently)
+                                            se.ApproveState = SiteApproveState.Blocked;
+                                        retVal.Add(se);
+                                        continue;
                                     }
+                                    retVal.Add(se);
                                 }
+                                catch(Exception e)
+                                {
+                                    Log.Error("SiteDataManager.LoadSites(). Error: " + e);
+                                }
+                            }
                         return retVal;
                     }
                     finally
