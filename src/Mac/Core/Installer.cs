@@ -243,12 +243,16 @@ namespace BelvoVik.Tac.ClientServices.Mac.Core
                 Tracer.WriteLineWithCallerInfo("After agent remove. Exit code: " + execRes + ".", TraceLevel.Verbose);
                 execRes = ExecuteBashScriptElevated("launchctl unload -w com.belvovik.launchd.tcs-userd");
                 Tracer.WriteLineWithCallerInfo("After agent unload. Exit code: " + execRes + ".", TraceLevel.Verbose);
-                var execResult = Process.Start(
+                bool execResult;
+                using (var unloadProcess = Process.Start(
                     new ProcessStartInfo("/bin/launchctl", "unload -w /Library/LaunchAgents/com.belvovik.launchd.tcs-userd.plist")
                     {
                         CreateNoWindow = true,
                         WindowStyle = ProcessWindowStyle.Hidden
-                    }).WaitForExit(5 * 1000);
+                    }))
+                {
+                    execResult = unloadProcess.WaitForExit(5 * 1000);
+                }
                 Tracer.WriteLineWithCallerInfo("After agent unload proc. Exit: " + execResult + ".", TraceLevel.Verbose);
                 execRes = ExecuteBashScriptElevated("launchctl stop com.belvovik.launchd.tcs-userd.plist");
                 Tracer.WriteLineWithCallerInfo("After agent-2 stop. Exit code: " + execRes + ".", TraceLevel.Verbose);
@@ -268,12 +272,15 @@ namespace BelvoVik.Tac.ClientServices.Mac.Core
                 Tracer.WriteLineWithCallerInfo("After daemon remove. Exit code: " + execRes + ".", TraceLevel.Verbose);
                 execRes = ExecuteBashScriptElevated("launchctl unload -w com.belvovik.launchd.tcs-daemon");
                 Tracer.WriteLineWithCallerInfo("After daemon unload. Exit code: " + execRes + ".", TraceLevel.Verbose);
-                execResult = Process.Start(
+                using (var unloadProcess = Process.Start(
                     new ProcessStartInfo("/bin/launchctl", "unload -w /Library/LaunchDaemons/com.belvovik.launchd.tcs-daemon.plist")
                     {
                         CreateNoWindow = true,
                         WindowStyle = ProcessWindowStyle.Hidden
-                    }).WaitForExit(5 * 1000);
+                    }))
+                {
+                    execResult = unloadProcess.WaitForExit(5 * 1000);
+                }
                 Tracer.WriteLineWithCallerInfo("After daemon unload proc. Exit: " + execResult + ".", TraceLevel.Verbose);
                 execRes = ExecuteBashScriptElevated("launchctl stop com.belvovik.launchd.tcs-daemon.plist");
                 Tracer.WriteLineWithCallerInfo("After daemon-2 stop. Exit code: " + execRes + ".", TraceLevel.Verbose);
@@ -503,7 +510,7 @@ namespace BelvoVik.Tac.ClientServices.Mac.Core
             output2 = RunProcessWithOutputRedirect("/bin/launchctl", "kickstart", "system/" + Core.CommonProperties.SystemDaemonId);
             Tracer.WriteLineWithCallerInfo("After daemon load #2. Exit: \"" + output2 + "\".", TraceLevel.Verbose);
 
-            var proc = Process.Start(PackageDataFolderInProgramsName);
+            Process.Start(PackageDataFolderInProgramsName)?.Dispose();
         }
 
         /// <summary>
