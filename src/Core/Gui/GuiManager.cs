@@ -360,9 +360,9 @@ namespace BelvoVik.Tac.ClientServices.Core.Gui
 
             // executable of the installed gui application
             string exeFilePath = "/Applications/BelvoVik TAC Client.app/Contents/MacOS/BelvoVik TAC Client";
-            // The leading 3 is passed as the first argument to the GUI, ahead of the named
-            // options.
-            using (Process p = Process.Start(exeFilePath, 3 + " " + arguments))
+            // The approval window's mode number is passed as the first argument to the GUI,
+            // ahead of the named options.
+            using (Process p = Process.Start(exeFilePath, (int)MainClass.ExecutionType.PortalApprove + " " + arguments))
             {
                 guiPid = p.Id;
             }

@@ -203,7 +203,7 @@ namespace BelvoVik.Tac.ClientServices.Mac.Core
 			certificateGenerator.SetNotBefore(notBefore);
 			certificateGenerator.SetNotAfter(notAfter);
 
-			certificateGenerator.AddExtension(X509Extensions.KeyUsage, true, new KeyUsage(160));
+			certificateGenerator.AddExtension(X509Extensions.KeyUsage, true, new KeyUsage(KeyUsage.DigitalSignature | KeyUsage.KeyEncipherment));
 
 			certificateGenerator.AddExtension(X509Extensions.BasicConstraints, true, new BasicConstraints(false));
 

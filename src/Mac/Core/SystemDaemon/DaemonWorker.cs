@@ -137,7 +137,7 @@ namespace BelvoVik.Tac.ClientServices.Mac.Core.SystemDaemon
 				return null;
 			}
 
-			if (Tracer.IsVerbose && type != 3)
+			if (Tracer.IsVerbose && type != (int)DaemonCommandTypes.ListProcess)
 			{
 				byte[] rawBytes = data.ToArray();
 				string strData = System.Text.Encoding.UTF8.GetString(rawBytes);
@@ -147,7 +147,7 @@ namespace BelvoVik.Tac.ClientServices.Mac.Core.SystemDaemon
 			try
 			{
 				// Stop daemon.
-				if (type == 1)
+				if (type == (int)DaemonCommandTypes.Stop)
 				{
 					StopDaemonCommand command = CommandHelper.LoadCommand<StopDaemonCommand>(data.ToArray());
 					if (command != null && command.Stop && ValidateServiceKey(command.ServiceKey))
@@ -166,7 +166,7 @@ namespace BelvoVik.Tac.ClientServices.Mac.Core.SystemDaemon
 				}
 
 				// Uninstall.
-				if (type == 4)
+				if (type == (int)DaemonCommandTypes.Uninstall)
 				{
 					Tracer.WriteLineWithCallerInfo("Uninstall.", TraceLevel.Info);
 
@@ -181,7 +181,7 @@ namespace BelvoVik.Tac.ClientServices.Mac.Core.SystemDaemon
 				}
 
 				// Daemon info.
-				if (type == 2)
+				if (type == (int)DaemonCommandTypes.StatusInfo)
 				{
 					DaemonInfoCommand command = CommandHelper.LoadCommand<DaemonInfoCommand>(data.ToArray());
 					if (command != null)
@@ -217,7 +217,7 @@ namespace BelvoVik.Tac.ClientServices.Mac.Core.SystemDaemon
 				}
 
 				// List processes.
-				if (type == 3)
+				if (type == (int)DaemonCommandTypes.ListProcess)
 				{
 					ListProcessCommand command = CommandHelper.LoadCommand<ListProcessCommand>(data.ToArray());
 					if (command != null)
