@@ -28,7 +28,7 @@ namespace BelvoVik.Tac.ClientServices.Mac.Core
         /// <summary>
         /// Идентификатор сообщения, отправляемого в порт.
         /// </summary>
-        private const int ProtocolVersion = 1;
+        private const int StopMessageId = 1;
 
         /// <summary>
         /// Имя системного порта UserAgent.
@@ -185,7 +185,7 @@ namespace BelvoVik.Tac.ClientServices.Mac.Core
                         using (var data = NSData.FromString(CommandHelper.SerializeCommand(msg)))
                         {
                             NSData res;
-                            var sendStatus = remotePort.SendRequest(ProtocolVersion, data, 3, 3, new NSString(string.Empty), out res);
+                            var sendStatus = remotePort.SendRequest(StopMessageId, data, 3, 3, new NSString(string.Empty), out res);
                             Tracer.WriteLineWithCallerInfo("User agent system port post done. Status: " + sendStatus + ".", TraceLevel.Verbose);
 
                             if (sendStatus == CFMessagePortSendRequestStatus.Success)
@@ -216,7 +216,7 @@ namespace BelvoVik.Tac.ClientServices.Mac.Core
                         using (var data = NSData.FromString(CommandHelper.SerializeCommand(msg)))
                         {
                             NSData res;
-                            var sendStatus = remotePort.SendRequest(ProtocolVersion, data, 3, 3, new NSString(string.Empty), out res);
+                            var sendStatus = remotePort.SendRequest(StopMessageId, data, 3, 3, new NSString(string.Empty), out res);
                             Tracer.WriteLineWithCallerInfo("Daemon system port post done. Status: " + sendStatus + ".", TraceLevel.Verbose);
 
                             if (sendStatus == CFMessagePortSendRequestStatus.Success)
