@@ -27,7 +27,7 @@ namespace BelvoVik.Tac.ClientServices.Core.Gui
             }
         }
 
-        CFMessagePort _lister;
+        CFMessagePort _listener;
         CFRunLoopSource _systemServicePortLoopSource;
         bool _isSendingData;
 
@@ -54,9 +54,9 @@ namespace BelvoVik.Tac.ClientServices.Core.Gui
         {
             // The port is added to the main run loop, so callbacks run only while that loop is
             // running and never on the caller's thread.
-            _lister = CFMessagePort.CreateLocalPort("com.belvovik.mactaccs.useragent.gui." + _securityKey, new CFMessagePort.CFMessagePortCallBack(HandleMessageCallback), CFAllocator.Default);
-            Tracer.WriteLineWithCallerInfo("_lister: \"" + _lister + "\". key: \"" + _securityKey + "\".", TraceLevel.Verbose);
-            _systemServicePortLoopSource = _lister.CreateRunLoopSource();
+            _listener = CFMessagePort.CreateLocalPort("com.belvovik.mactaccs.useragent.gui." + _securityKey, new CFMessagePort.CFMessagePortCallBack(HandleMessageCallback), CFAllocator.Default);
+            Tracer.WriteLineWithCallerInfo("_listener: \"" + _listener + "\". key: \"" + _securityKey + "\".", TraceLevel.Verbose);
+            _systemServicePortLoopSource = _listener.CreateRunLoopSource();
             CFRunLoop.Main.AddSource(_systemServicePortLoopSource, CFRunLoop.ModeCommon);
             Tracer.WriteLineWithCallerInfo("Exit.", TraceLevel.Verbose);
         }
@@ -129,9 +129,9 @@ namespace BelvoVik.Tac.ClientServices.Core.Gui
                 _systemServicePortLoopSource.Invalidate();
             }
 
-            if (_lister != null)
+            if (_listener != null)
             {
-                _lister.Invalidate();
+                _listener.Invalidate();
             }
 
             if (_systemServicePortLoopSource != null)
@@ -140,10 +140,10 @@ namespace BelvoVik.Tac.ClientServices.Core.Gui
                 _systemServicePortLoopSource = null;
             }
 
-            if (_lister != null)
+            if (_listener != null)
             {
-                _lister.Dispose();
-                _lister = null;
+                _listener.Dispose();
+                _listener = null;
             }
 
             try

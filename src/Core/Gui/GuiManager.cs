@@ -171,10 +171,10 @@ namespace BelvoVik.Tac.ClientServices.Core.Gui
                 finally
                 {
                     // wait until the listener has finished sending data
-                    DateTime bt = DateTime.UtcNow;
+                    DateTime waitStart = DateTime.UtcNow;
                     // Waits at most 120 seconds for a reply in progress before tearing down the
                     // port.
-                    while (dataListener.IsSendingData && DateTime.UtcNow.Subtract(bt).TotalSeconds < 120)
+                    while (dataListener.IsSendingData && DateTime.UtcNow.Subtract(waitStart).TotalSeconds < 120)
                     {
                         Thread.Sleep(10);
                     }
@@ -184,7 +184,7 @@ namespace BelvoVik.Tac.ClientServices.Core.Gui
                     {
                         // Waits in 20-second steps for up to 120 seconds until the GUI exits; a
                         // process that is already gone ends the loop.
-                        bt = DateTime.UtcNow;
+                        waitStart = DateTime.UtcNow;
                         do
                         {
                             try
@@ -204,17 +204,17 @@ namespace BelvoVik.Tac.ClientServices.Core.Gui
 
                                 break;
                             }
-                        } while (DateTime.UtcNow.Subtract(bt).TotalSeconds < 120);
+                        } while (DateTime.UtcNow.Subtract(waitStart).TotalSeconds < 120);
                     }
 
                     // cleanup temp directory - try many time (eg. the client may stay in our folder)
                     if (!string.IsNullOrEmpty(tmpFolderPath))
                     {
-                        bt = DateTime.UtcNow;
+                        waitStart = DateTime.UtcNow;
 
                         // Deletion is retried for up to 120 seconds, because a running process may
                         // still hold files in the folder.
-                        while (DateTime.UtcNow.Subtract(bt).TotalSeconds < 120)
+                        while (DateTime.UtcNow.Subtract(waitStart).TotalSeconds < 120)
                         {
                             try
                             {

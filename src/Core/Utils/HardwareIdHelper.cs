@@ -64,16 +64,16 @@ namespace BelvoVik.Tac.ClientServices.Core.Utils
         /// <returns>Hexademical hash string.</returns>
         private static string GetHash(string s)
         {
-            // The bytes hashed are UTF-8 despite the variable name; the 32-byte digest becomes 64
-            // characters at two hex digits per byte.
+            // The bytes hashed are UTF-8; the 32-byte digest becomes 64 characters at two hex
+            // digits per byte.
             using (var sha256Hasher = new OwnSha256CryptoServiceProvider())
             {
-                var ascii = Encoding.UTF8.GetBytes(s);
-                ascii = sha256Hasher.ComputeHash(ascii);
+                var bytes = Encoding.UTF8.GetBytes(s);
+                bytes = sha256Hasher.ComputeHash(bytes);
                 var sb = new StringBuilder(64);
-                for (var i = 0; i < ascii.Length; i++)
+                for (var i = 0; i < bytes.Length; i++)
                 {
-                    sb.Append(ascii[i].ToString("X2"));
+                    sb.Append(bytes[i].ToString("X2"));
                 }
 
                 return sb.ToString();
@@ -126,10 +126,10 @@ namespace BelvoVik.Tac.ClientServices.Core.Utils
 
                 // The CF string returned by this Create call is owned by the caller and is never
                 // released here.
-                IntPtr kr = IORegistryEntryCreateCFProperty(platformExpert, p.Handle, IntPtr.Zero, 0);
-                if (kr != IntPtr.Zero)
+                IntPtr serialRef = IORegistryEntryCreateCFProperty(platformExpert, p.Handle, IntPtr.Zero, 0);
+                if (serialRef != IntPtr.Zero)
                 {
-                    serial = NSString.FromHandle(kr);
+                    serial = NSString.FromHandle(serialRef);
                 }
 
                 // Release the platform expert object once we are done with it.

@@ -66,8 +66,8 @@ namespace BelvoVik.Tac.ClientServices.Core.Utils
 
             try
             {
-                var traf = new CommandMonitor("EngineEventSource");
-                traf.Error(log.ToString());
+                var monitor = new CommandMonitor("EngineEventSource");
+                monitor.Error(log.ToString());
             }
             catch (Exception e)
             {

@@ -92,14 +92,14 @@ namespace BelvoVik.Tac.ClientServices.Core.Validation
                     {
                         // Lookups compare addresses with a trailing slash, as in "host/path"
                         // becoming "host/path/", because loaded entries are normalized that way.
-                        string swpSiteAddress = siteAddress;
-                        if(!swpSiteAddress.EndsWith("/"))
-                            swpSiteAddress += "/";
+                        string siteAddressWithSlash = siteAddress;
+                        if(!siteAddressWithSlash.EndsWith("/"))
+                            siteAddressWithSlash += "/";
                         List<SiteEntry> sites = LoadSitesInternal(UserManager.GetCurrentUserUniqueId());
                         SiteEntry entry = null;
                         bool existFlag = false;
                         foreach(SiteEntry e in sites)
-                            if(StringComparer.OrdinalIgnoreCase.Equals(e.Address, swpSiteAddress))
+                            if(StringComparer.OrdinalIgnoreCase.Equals(e.Address, siteAddressWithSlash))
                             {
                                 entry = e;
                                 existFlag = true;
@@ -257,11 +257,11 @@ namespace BelvoVik.Tac.ClientServices.Core.Validation
         {
             if(String.IsNullOrEmpty(siteAddress))
                 return null;
-            string swpSiteAddress = siteAddress;
-            if(!swpSiteAddress.EndsWith("/"))
-                swpSiteAddress += "/";
+            string siteAddressWithSlash = siteAddress;
+            if(!siteAddressWithSlash.EndsWith("/"))
+                siteAddressWithSlash += "/";
             foreach(SiteEntry se in LoadSites())
-                if(StringComparer.OrdinalIgnoreCase.Equals(se.Address, swpSiteAddress))
+                if(StringComparer.OrdinalIgnoreCase.Equals(se.Address, siteAddressWithSlash))
                     return se;
             return null;
         }
@@ -368,11 +368,11 @@ namespace BelvoVik.Tac.ClientServices.Core.Validation
                                                 break;
                                             }
                                             // Check if currect cert is signed with upper CA.
-                                            Org.BouncyCastle.X509.X509Certificate bouncyCert2 =
+                                            Org.BouncyCastle.X509.X509Certificate bouncyIssuerCert =
                                                 DotNetUtilities.FromX509Certificate(i + 1 < caChain.Count ? caChain[i + 1] : caChain[i]);
                                             try
                                             {
-                                                bouncyCert.Verify(bouncyCert2.GetPublicKey());
+                                                bouncyCert.Verify(bouncyIssuerCert.GetPublicKey());
                                             }
                                             catch { certValid = false; break; }
                                         }
