@@ -130,13 +130,13 @@ namespace BelvoVik.Tac.ClientServices.Mac
 
 					try
 					{
-						var data2 = AgentCommunicator.ExecuteCommand(new StatusInfoCommand(), 2, out string errorMessage);
+						var reply = AgentCommunicator.ExecuteCommand(new StatusInfoCommand(), 2, out string errorMessage);
 
-			            if (data2 != null && data2.Length != 0)
+			            if (reply != null && reply.Length != 0)
 			            {
 							var serializer = new DataContractJsonSerializer(typeof(Dictionary<string, string>));
 
-							using (var ms = new MemoryStream(data2))
+							using (var ms = new MemoryStream(reply))
 							{
 								var info = serializer.ReadObject(ms) as Dictionary<string, string>;
 								data.DataLines.Clear();

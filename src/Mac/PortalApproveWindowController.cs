@@ -355,14 +355,14 @@ namespace BelvoVik.Tac.ClientServices.Mac
 
 				ServicePointManager.ServerCertificateValidationCallback += this.OnServerCertificateValidationCallback;
 				
-				var xmlDoc = this.GetDiscoveryData(out request, discoveryDataUrl);
+				var discoveryData = this.GetDiscoveryData(out request, discoveryDataUrl);
 				
 				if (request == null)
 				{
 					throw new InvalidOperationException("Unable to prepare request.");
 				}
 				
-				if (string.IsNullOrEmpty(xmlDoc))
+				if (string.IsNullOrEmpty(discoveryData))
 				{
 					throw new InvalidOperationException("Unable to download site's identification data.");
 				}
@@ -384,12 +384,12 @@ namespace BelvoVik.Tac.ClientServices.Mac
 					}
 				}
 				
-				if (string.IsNullOrEmpty(xmlDoc))
+				if (string.IsNullOrEmpty(discoveryData))
 				{
 					throw new InvalidOperationException("Unable to find discovery data.");
 				}
 
-				ValidateSiteXml(xmlDoc);
+				ValidateSiteXml(discoveryData);
 			}
 			catch (Exception ex)
 			{
@@ -533,7 +533,7 @@ namespace BelvoVik.Tac.ClientServices.Mac
 		private string GetDiscoveryData(out HttpWebRequest request, string discoveryDataUrl)
 		{
 			request = null;
-			string xmlDoc = null;
+			string discoveryData = null;
 
 			var secProtocolSet = false;
 
@@ -576,7 +576,7 @@ namespace BelvoVik.Tac.ClientServices.Mac
 						{
 							using (var reader = new StreamReader(stream))
 							{
-								xmlDoc = reader.ReadToEnd();
+								discoveryData = reader.ReadToEnd();
 							}
 						}
 					}
@@ -588,14 +588,14 @@ namespace BelvoVik.Tac.ClientServices.Mac
 			{
 			}
 
-			if (string.IsNullOrEmpty(xmlDoc))
+			if (string.IsNullOrEmpty(discoveryData))
 			{
 				try
 				{
-					var proxyUrl = WebRequest.GetSystemWebProxy();
-					proxyUrl.Credentials = CredentialCache.DefaultCredentials;
+					var proxy = WebRequest.GetSystemWebProxy();
+					proxy.Credentials = CredentialCache.DefaultCredentials;
 					request = (HttpWebRequest) WebRequest.Create(discoveryDataUrl);
-					request.Proxy = proxyUrl;
+					request.Proxy = proxy;
 					request.Timeout = RequestTimeout;
 					request.UserAgent = "TAC CS/" + Assembly.GetExecutingAssembly().GetName().Version;
 					request.KeepAlive = false;
@@ -608,7 +608,7 @@ namespace BelvoVik.Tac.ClientServices.Mac
 							{
 								using (var reader = new StreamReader(stream))
 								{
-									xmlDoc = reader.ReadToEnd();
+									discoveryData = reader.ReadToEnd();
 								}
 							}
 						}
@@ -621,14 +621,14 @@ namespace BelvoVik.Tac.ClientServices.Mac
 				}
 			}
 
-			if (string.IsNullOrEmpty(xmlDoc))
+			if (string.IsNullOrEmpty(discoveryData))
 			{
 				try
 				{
-					var proxyUrl = WebRequest.GetSystemWebProxy();
-					proxyUrl.Credentials = CredentialCache.DefaultNetworkCredentials;
+					var proxy = WebRequest.GetSystemWebProxy();
+					proxy.Credentials = CredentialCache.DefaultNetworkCredentials;
 					request = (HttpWebRequest) WebRequest.Create(discoveryDataUrl);
-					request.Proxy = proxyUrl;
+					request.Proxy = proxy;
 					request.Timeout = RequestTimeout;
 					request.UserAgent = "TAC CS/" + Assembly.GetExecutingAssembly().GetName().Version;
 					request.KeepAlive = false;
@@ -641,7 +641,7 @@ namespace BelvoVik.Tac.ClientServices.Mac
 							{
 								using (var reader = new StreamReader(stream))
 								{
-									xmlDoc = reader.ReadToEnd();
+									discoveryData = reader.ReadToEnd();
 								}
 							}
 						}
@@ -654,7 +654,7 @@ namespace BelvoVik.Tac.ClientServices.Mac
 				}
 			}
 
-			return xmlDoc;
+			return discoveryData;
 		}
 		
 		private bool OnServerCertificateValidationCallback(object o, X509Certificate certificate, X509Chain chain, SslPolicyErrors errors)

@@ -505,10 +505,10 @@ namespace BelvoVik.Tac.ClientServices.Mac.Core
                 catch { }
             }
 
-            var output2 = RunProcessWithOutputRedirect("/bin/launchctl", "load", "-wF", SystemDaemonPlistPath);
-            Tracer.WriteLineWithCallerInfo("After daemon load. Exit: \"" + output2 + "\".", TraceLevel.Verbose);
-            output2 = RunProcessWithOutputRedirect("/bin/launchctl", "kickstart", "system/" + Core.CommonProperties.SystemDaemonId);
-            Tracer.WriteLineWithCallerInfo("After daemon load #2. Exit: \"" + output2 + "\".", TraceLevel.Verbose);
+            var daemonLoadOutput = RunProcessWithOutputRedirect("/bin/launchctl", "load", "-wF", SystemDaemonPlistPath);
+            Tracer.WriteLineWithCallerInfo("After daemon load. Exit: \"" + daemonLoadOutput + "\".", TraceLevel.Verbose);
+            daemonLoadOutput = RunProcessWithOutputRedirect("/bin/launchctl", "kickstart", "system/" + Core.CommonProperties.SystemDaemonId);
+            Tracer.WriteLineWithCallerInfo("After daemon load #2. Exit: \"" + daemonLoadOutput + "\".", TraceLevel.Verbose);
 
             Process.Start(PackageDataFolderInProgramsName)?.Dispose();
         }
