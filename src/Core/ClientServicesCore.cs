@@ -219,7 +219,6 @@ namespace BelvoVik.Tac.ClientServices.Core
 		{
 			HttpResponse response;
 
-			var requestMethod = httpRequest.Method;
 			if (!CommandValidator.ValidateCommandRequest(httpRequest))
 			{
 				response = new HttpResponse();
@@ -227,7 +226,7 @@ namespace BelvoVik.Tac.ClientServices.Core
 				return response;
 			}
 
-			if (StringComparer.OrdinalIgnoreCase.Equals(requestMethod, "OPTIONS"))
+			if (StringComparer.OrdinalIgnoreCase.Equals(httpRequest.Method, "OPTIONS"))
 			{
 				response = new HttpResponse();
 				response.ContentLength = 0L;

@@ -23,9 +23,9 @@ namespace BelvoVik.Tac.ClientServices.Core
 		public CommandMonitor(string traceSourceName, int indentationLevel)
 			: this(traceSourceName)
 		{
-			foreach (object listener in Log.Listeners)
+			foreach (TraceListener listener in Log.Listeners)
 			{
-				((TraceListener)listener).IndentLevel = indentationLevel;
+				listener.IndentLevel = indentationLevel;
 			}
 		}
 

@@ -68,9 +68,8 @@ namespace BelvoVik.Tac.ClientServices.Core.Commands {
             lock (RunningCommands) {
                 foreach (var runningCommand in RunningCommands) {
                     ++counter;
-                    var row = string.Format("{2:000}, Name: {0}, State: {1}", 
-                        runningCommand.GetType().Name, runningCommand.State, counter);
-                    sb.AppendLine(row);
+                    sb.AppendLine(string.Format("{2:000}, Name: {0}, State: {1}", 
+                        runningCommand.GetType().Name, runningCommand.State, counter));
                 }
             }
 

@@ -25,8 +25,7 @@ namespace BelvoVik.Tac.ClientServices.Core.Commands {
             if (StatusDescription != null) {
                 // Line breaks are turned into HTML breaks so the status message stays on one
                 // header line.
-                string statusDescr = StatusDescription.Replace("\r\n", "<br />").Replace("\n", "<br />");
-                httpResponse.StatusMessage = statusDescr;
+                httpResponse.StatusMessage = StatusDescription.Replace("\r\n", "<br />").Replace("\n", "<br />");
             }
             if (!string.IsNullOrEmpty(this.Body)) {
                 httpResponse.ContentEncoding = Encoding.UTF8;

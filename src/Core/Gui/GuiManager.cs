@@ -265,8 +265,7 @@ namespace BelvoVik.Tac.ClientServices.Core.Gui
         {
             try
             {
-                var userId = Installer.GetCurrentUserId();
-                return userId.ToString();
+                return Installer.GetCurrentUserId().ToString();
             }
             catch (Exception e)
             {
@@ -322,14 +321,12 @@ namespace BelvoVik.Tac.ClientServices.Core.Gui
 
         private static string GetOwnerAccountName()
         {
-            SecurityIdentifier si = new SecurityIdentifier("S-1-3-0");
-            return si.Translate(typeof(NTAccount)).ToString();
+            return new SecurityIdentifier("S-1-3-0").Translate(typeof(NTAccount)).ToString();
         }
 
         private static string GetEveryoneAccountName()
         {
-            SecurityIdentifier si = new SecurityIdentifier("S-1-1-0");
-            return si.Translate(typeof(NTAccount)).ToString();
+            return new SecurityIdentifier("S-1-1-0").Translate(typeof(NTAccount)).ToString();
         }
 
         // removes characters which could split or quote a command line argument

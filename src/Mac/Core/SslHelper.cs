@@ -239,7 +239,7 @@ namespace BelvoVik.Tac.ClientServices.Mac.Core
 				{
 					Org.BouncyCastle.Asn1.Pkcs.RsaPrivateKeyStructure rsaPrivateKeyStructure = new Org.BouncyCastle.Asn1.Pkcs.RsaPrivateKeyStructure(sequence);
 
-					Org.BouncyCastle.Crypto.Parameters.RsaPrivateCrtKeyParameters privateKeyParams = new Org.BouncyCastle.Crypto.Parameters.RsaPrivateCrtKeyParameters(
+					privateKey = new Org.BouncyCastle.Crypto.Parameters.RsaPrivateCrtKeyParameters(
 							rsaPrivateKeyStructure.Modulus,
 							rsaPrivateKeyStructure.PublicExponent,
 							rsaPrivateKeyStructure.PrivateExponent,
@@ -249,7 +249,6 @@ namespace BelvoVik.Tac.ClientServices.Mac.Core
 							rsaPrivateKeyStructure.Exponent2,
 							rsaPrivateKeyStructure.Coefficient);
 
-					privateKey = privateKeyParams;
 					return certificate;
 				}
 			}

@@ -31,7 +31,7 @@ namespace BelvoVik.Tac.ClientServices.Core.Commands.Helpers
                 var dynamicStoreRef = SCDynamicStoreCreate(IntPtr.Zero, key.Handle, IntPtr.Zero, IntPtr.Zero);
                 using (var smbKey = new CFString("State:/Network/Global/SMB"))
                 {
-                    var smbData = (NSObject) Runtime.GetNSObject<NSDictionary>(SCDynamicStoreCopyValue(dynamicStoreRef, smbKey.Handle));
+                    var smbData = Runtime.GetNSObject<NSDictionary>(SCDynamicStoreCopyValue(dynamicStoreRef, smbKey.Handle));
                     NSObject obj = smbData?.ValueForKey(new NSString("Workgroup"));
 
                     if (obj != null)
