@@ -11,7 +11,7 @@ using Xunit;
 namespace BelvoVik.Tac.Client.Tests
 {
 	/// <summary>
-	/// The client services core answering portal requests (J8).
+	/// The client services core answering portal requests.
 	/// </summary>
 	public class CoreTests
 	{

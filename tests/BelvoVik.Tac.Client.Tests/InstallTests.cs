@@ -8,7 +8,7 @@ using Xunit;
 namespace BelvoVik.Tac.Client.Tests
 {
 	/// <summary>
-	/// The post-install step's client certificate (J6) and app removal (J7).
+	/// The post-install step's client certificate and app removal.
 	/// </summary>
 	public class InstallTests
 	{

@@ -16,7 +16,7 @@ using Xunit;
 namespace BelvoVik.Tac.Client.Tests
 {
 	/// <summary>
-	/// The user agent (J3) and the system daemon (J4) through their message ports.
+	/// The user agent and the system daemon through their message ports.
 	/// </summary>
 	[Collection("Message ports")]
 	public class ServiceTests : RunningServices

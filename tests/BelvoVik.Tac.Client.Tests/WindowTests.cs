@@ -14,7 +14,7 @@ using Xunit;
 namespace BelvoVik.Tac.Client.Tests
 {
 	/// <summary>
-	/// The status window (J1), the URL handler (J2) and the portal approval window (J5).
+	/// The status window, the URL handler and the portal approval window.
 	/// </summary>
 	[Collection("Message ports")]
 	public class WindowTests : RunningServices
