@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Specialized;
+using System.Diagnostics;
 using System.Net;
+using System.Reflection;
+using Foundation;
 
 namespace BelvoVik.Tac.ClientServices.Mac.Core
 {
@@ -44,6 +47,25 @@ namespace BelvoVik.Tac.ClientServices.Mac.Core
 			}
 
 			return dictionary;
+		}
+
+		/// <summary>
+		/// The bundle's short version string, else the assembly version.
+		/// </summary>
+		public static string GetVersion()
+		{
+			string version = null;
+
+			try
+			{
+				version = NSBundle.MainBundle.InfoDictionary["CFBundleShortVersionString"]?.ToString();
+			}
+			catch
+			{
+				Tracer.WriteLineWithCallerInfo("Unable to get version from bundle.", TraceLevel.Verbose);
+			}
+
+			return string.IsNullOrEmpty(version) ? Assembly.GetExecutingAssembly().GetName().Version.ToString() : version;
 		}
 	}
 }

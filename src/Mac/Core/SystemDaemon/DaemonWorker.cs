@@ -188,23 +188,7 @@ namespace BelvoVik.Tac.ClientServices.Mac.Core.SystemDaemon
 					{
 						Dictionary<string, string> dic = new Dictionary<string, string>();
 
-						string version = null;
-
-						try
-						{
-							version = NSBundle.MainBundle.InfoDictionary["CFBundleShortVersionString"]?.ToString();
-						}
-						catch
-						{
-							Tracer.WriteLineWithCallerInfo("Unable to get version from bundle.", TraceLevel.Verbose);
-						}
-
-						if (string.IsNullOrEmpty(version))
-						{
-							version = Assembly.GetExecutingAssembly().GetName().Version.ToString();
-						}
-
-						dic.Add("Version", version);
+						dic.Add("Version", Utils.GetVersion());
 
 						using (MemoryStream dataStream = new MemoryStream())
 						{

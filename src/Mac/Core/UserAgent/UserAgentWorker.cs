@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Reflection;
 using System.Runtime.Serialization.Json;
 using System.Text;
 using System.Threading;
@@ -87,7 +86,7 @@ namespace BelvoVik.Tac.ClientServices.Mac.Core.UserAgent
 					case UserAgentCommandTypes.StatusInfo:
 						var info = new Dictionary<string, string>();
 						info.Add("Status:", "Running");
-						info.Add("Version:", GetVersion());
+						info.Add("Version:", Utils.GetVersion());
 						info.Add("Daemon:", GetDaemonVersion() ?? "Not running");
 
 						using (MemoryStream dataStream = new MemoryStream())
@@ -121,22 +120,6 @@ namespace BelvoVik.Tac.ClientServices.Mac.Core.UserAgent
 			}
 
 			return null;
-		}
-
-		private static string GetVersion()
-		{
-			string version = null;
-
-			try
-			{
-				version = NSBundle.MainBundle.InfoDictionary["CFBundleShortVersionString"]?.ToString();
-			}
-			catch
-			{
-				Tracer.WriteLineWithCallerInfo("Unable to get version from bundle.", TraceLevel.Verbose);
-			}
-
-			return string.IsNullOrEmpty(version) ? Assembly.GetExecutingAssembly().GetName().Version.ToString() : version;
 		}
 
 		/// <summary>
